@@ -158,5 +158,20 @@ namespace IndustrialDashboard
         {
             throw new NotSupportedException();
         }
+
+        object IWidget.GenerateResponse(DataSet ds, string language)
+        {
+            return ((IWidget)this).GenerateResponse(ds);
+        }
+
+        public ExcelChunk GetExcelChunk(Stream document, string language)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object GetPDFChunk(Stream document, string language)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.IO;
 using LogHelper;
+using IndustrialDashboard.AuxClasses;
 using WidgetInterface;
 
 namespace IndustrialDashboard

@@ -338,12 +338,12 @@ namespace IndustrialDashboard
         }
 
         /// <summary>
-        /// Returns null after logging, so callers must check for null before using the chunk.
+        /// Returns an empty chunk after logging, so its Style, Workbook and Title are null.
         /// </summary>
         public ExcelChunk GetExcelChunk(Stream document)
         {
             Log.Warn("GetExcelChunk() [NotImplementedException]");
-            return null;
+            return new ExcelChunk();
         }
 
         public object GetPDFChunk(Stream document)
@@ -395,12 +395,12 @@ namespace IndustrialDashboard
         }
 
         /// <summary>
-        /// Behaves like the overload without a language: logs a warning and returns null.
+        /// Behaves like the overload without a language: logs a warning and returns an empty chunk.
         /// </summary>
         public ExcelChunk GetExcelChunk(Stream document, string language)
         {
             Log.Warn("GetExcelChunk() [NotImplementedException]");
-            return null;
+            return new ExcelChunk();
         }
 
         /// <summary>

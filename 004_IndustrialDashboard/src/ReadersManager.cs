@@ -106,6 +106,18 @@ namespace IndustrialDashboard {
         object IWidget.GetPDFChunk(Stream document) {
             throw new NotSupportedException();
         }
+
+        object IWidget.GenerateResponse(DataSet ds, string language) {
+            return ((IWidget)this).GenerateResponse(ds);
+        }
+
+        ExcelChunk IWidget.GetExcelChunk(Stream document, string language) {
+            throw new NotSupportedException();
+        }
+
+        object IWidget.GetPDFChunk(Stream document, string language) {
+            throw new NotSupportedException();
+        }
         #endregion
     }
 }

@@ -162,5 +162,20 @@ namespace IndustrialDashboard
         {
             throw new NotImplementedException();
         }
+
+        public object GenerateResponse(DataSet ds, string language)
+        {
+            return GenerateResponse(ds);
+        }
+
+        public WidgetInterface.ExcelChunk GetExcelChunk(System.IO.Stream document, string language)
+        {
+            throw new NotImplementedException();
+        }
+
+        public object GetPDFChunk(System.IO.Stream document, string language)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

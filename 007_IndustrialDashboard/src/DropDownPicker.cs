@@ -14,6 +14,7 @@ using System.Data;
 using System.Collections.Generic;
 using WidgetInterface;
 using LogHelper;
+using IndustrialDashboard.AuxClasses;
 using System.Text.RegularExpressions;
 namespace IndustrialDashboard
 {

@@ -13,6 +13,7 @@ using System.Data;
 using WidgetInterface;
 using System.IO;
 using LogHelper;
+using IndustrialDashboard.AuxClasses;
 using System.Text.RegularExpressions;
 
 namespace IndustrialDashboard

@@ -149,6 +149,21 @@ namespace IndustrialDashboard
             throw new NotSupportedException();
         }
 
+        public object GenerateResponse(DataSet ds, string language)
+        {
+            return GenerateResponse(ds);
+        }
+
+        public ExcelChunk GetExcelChunk(Stream document, string language)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object GetPDFChunk(Stream document, string language)
+        {
+            throw new NotSupportedException();
+        }
+
 
 
         #endregion

@@ -11,6 +11,7 @@ using System;
 using System.Data;
 using System.IO;
 using WidgetInterface;
+using IndustrialDashboard.AuxClasses;
 
 #endregion using
 

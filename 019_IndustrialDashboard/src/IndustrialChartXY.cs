@@ -246,6 +246,11 @@ namespace IndustrialDashboard
             return res;
         }
 
+        public object GenerateResponse(DataSet ds, string language)
+        {
+            return GenerateResponse(ds);
+        }
+
         #endregion
 
 
@@ -973,6 +978,11 @@ namespace IndustrialDashboard
             }
         }
 
+        public ExcelChunk GetExcelChunk(Stream document, string language)
+        {
+            return GetExcelChunk(document);
+        }
+
         /// <summary>
         /// Parses with the invariant culture and any number style, so the result matches the
         /// invariant formatting used for the pivot keys.
@@ -999,6 +1009,11 @@ namespace IndustrialDashboard
         {
             Log.Warn("GetPDFChunk() [NotImplementedException]");
             throw new NotImplementedException();
+        }
+
+        public object GetPDFChunk(Stream document, string language)
+        {
+            return GetPDFChunk(document);
         }
 
         #endregion
