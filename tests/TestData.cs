@@ -4,6 +4,8 @@ using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 static class TestData
 {
     static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
