@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using IndustrialDashboard;
 using Xunit;
 using static TestData;
@@ -107,11 +108,27 @@ public class ChartTests
     {
         var chart = new IndustrialChart(Chart(ChartOptions("yes")));
         Assert.False(chart.Data.ContainsKey("Options"));
-        DataSet numeric = DS(T("Map", "TableIndex,Name", R(1, "Variables"), R(2, "AnalogValues")),
-            T("Variables", "ID,Name,IsDigital,Mode", R(1, "T", false, "Curve")), T("AnalogValues", "ID,XValue,YValue", R(1, 1234.0, 2.0), R(1, 7.5, 1.0)));
+        var milliseconds = new IndustrialChart(DS(T("Map", "TableIndex,Name", R(1, "Options"), R(2, "Variables"), R(3, "AnalogValues"), R(4, "DigitalValues")),
+            ChartOptions(true), T("Variables", "ID,Name,IsDigital,Mode", R(1, "T", false, "Curve")), T("AnalogValues", "ID,XValue,YValue", R(1, 1000m, 2.0)),
+            T("DigitalValues", "ID,Start,End,Description", R(1, 1000m, 2000m, "On"))));
+        Assert.Equal(new DateTime(10000000), milliseconds.Data["AnalogValues"][0]["XValue"]);
+        Assert.Equal(new DateTime(20000000), milliseconds.Data["DigitalValues"][0]["End"]);
+        // X 100 to 120 fill every shifted key of the second reading at 100, which is dropped; the reading at 500 is not.
+        object[][] analogs = new[] { R(1, 1234.0, 2.0), R(1, 7.5, 1.0) }.Concat(Enumerable.Range(100, 21).Select(x => R(1, (double)x, 3.0)))
+            .Concat(new[] { R(1, 100.0, 4.0), R(1, 500.0, 5.0) }).ToArray();
+        DataSet numeric = DS(T("Map", "TableIndex,Name", R(1, "Variables"), R(2, "AnalogValues"), R(3, "DigitalValues"), R(4, "Events")),
+            T("Variables", "ID,Name,IsDigital,Mode", R(1, "T", false, "Curve"), R(2, "Door & <gate>", true, "Curve")), T("AnalogValues", "ID,XValue,YValue", analogs),
+            T("DigitalValues", "ID,Start,End,Description", R(2, 7.5, 1234.0, "Open & shut")), T("Events", "XValue,EventType,Description", R(7.5, "Alarm", "<Hot>")));
         string workbook = new IndustrialChart().GetExcelChunk(Stream(new IndustrialChart(numeric))).Workbook;
-        Assert.Contains("<Data ss:Type=\"Number\">007.5</Data>", workbook);
-        Assert.Contains("<Data ss:Type=\"Number\">1234.0</Data>", workbook);
+        string row(string x, string value, string door, string events) => "<Row><Cell ss:StyleID=\"IndustrialChart.AxisX\"><Data ss:Type=\"Number\">" + x
+            + "</Data></Cell><Cell ss:StyleID=\"IndustrialChart.Value\"><Data ss:Type=\"Number\">" + value + "</Data></Cell>" + door
+            + "<Cell ss:StyleID=\"IndustrialChart.Event\"><Data ss:Type=\"String\">" + events + "</Data></Cell></Row>";
+        Assert.Contains(row("007.5", "1", "<Cell ss:StyleID=\"IndustrialChart.2\"><Data ss:Type=\"String\">Open &amp; shut</Data></Cell>", "&lt;Hot&gt;"), workbook);
+        string off = "<Cell ss:StyleID=\"IndustrialChart.DigitalOff\"><Data ss:Type=\"String\">0</Data></Cell>";
+        Assert.Contains(row("1234.0", "2", off, ""), workbook);
+        Assert.Contains(row("500.0", "5", off, ""), workbook);
+        Assert.Contains(">Door &amp; &lt;gate&gt;</Data>", workbook);
+        Assert.Equal(24, workbook.Split(new[] { "IndustrialChart.AxisX" }, StringSplitOptions.None).Length - 1);
 
         var noVariables = new IndustrialChart(DS(T("Map", "TableIndex,Name,ErrorNumber,Message", R(1, "Options", 7, "Nothing to show")), T("Options", "Name")));
         Assert.Null(noVariables.Data);

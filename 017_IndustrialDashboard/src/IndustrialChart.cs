@@ -351,10 +351,10 @@ namespace IndustrialDashboard
                                     {
                                         switch (row.ItemArray[i].GetType().ToString().ToUpper())
                                         {
-                                            case "DECIMAL":  //Value is Ticks
+                                            case "SYSTEM.DECIMAL":  //Value is milliseconds
                                                 //The X Axis is a time , so, it is transformed from ticks to DateTime
                                                 if (XAxisIsTime)
-                                                    varData.Add(names[i].ToString(), new DateTime((long)row.ItemArray[i] * 10000));
+                                                    varData.Add(names[i].ToString(), new DateTime(Convert.ToInt64(row.ItemArray[i]) * 10000));
                                                 else
                                                     varData.Add(names[i].ToString(), row.ItemArray[i]);
                                                 break;
@@ -397,10 +397,10 @@ namespace IndustrialDashboard
                                     {
                                         switch (row.ItemArray[i].GetType().ToString().ToUpper())
                                         {
-                                            case "DECIMAL":  //Value is Ticks
+                                            case "SYSTEM.DECIMAL":  //Value is milliseconds
                                                 //The X Axis is a time , so, it is transformed from ticks to DateTime
                                                 if (XAxisIsTime)
-                                                    varData.Add(names[i].ToString(), new DateTime((long)row.ItemArray[i] * 10000));
+                                                    varData.Add(names[i].ToString(), new DateTime(Convert.ToInt64(row.ItemArray[i]) * 10000));
                                                 else
                                                     varData.Add(names[i].ToString(), row.ItemArray[i]);
                                                 break;
@@ -524,8 +524,8 @@ namespace IndustrialDashboard
                                         List<Dictionary<string, object>> digitals, List<Dictionary<string, object>> events, List<Dictionary<string, object>> sections)
         {
             // Builds a map from X key to a small map of column ID to cell text. Keys are ticks
-            // when XAxisIsTime holds, otherwise analog X values formatted as #000.0# in the
-            // invariant culture. Analog and digital rows are kept only when their ID is in tags,
+            // when XAxisIsTime holds, otherwise X values formatted as #000.0# in the invariant
+            // culture. Analog and digital rows are kept only when their ID is in tags,
             // while event rows are always kept. Any exception returns null, which makes
             // CreateExcelFile write headers without data rows.
             try
@@ -537,9 +537,8 @@ namespace IndustrialDashboard
                 string tagID = "";
 
                 bool Display = false;
-                // Decides whether the current analog reading is stored; it is cleared by a key
-                // collision and set again only by a successful retry, not at the start of each
-                // reading.
+                // Decides whether the current analog reading is stored; it is set at the start of
+                // each reading, cleared by a key collision and set again by a successful retry.
                 bool OriginalKeyNotModified = true;
                 Tag tag=null;
                 #region Analogs
@@ -565,6 +564,7 @@ namespace IndustrialDashboard
 
                     for (int i = 0; i < analogs.Count; i++)
                     {
+                        OriginalKeyNotModified = true;
                         string key = analogs[i]["XValue"].ToString();
                         // On a time axis the key is the tick count, which sorts correctly as a
                         // string since ticks of ordinary timestamps share a digit count.
@@ -593,7 +593,7 @@ namespace IndustrialDashboard
                                 }
                                 else
                                 {
-                                    key = (Convert.ToDouble(key) + 1).ToString("#000.0#", CultureInfo.InvariantCulture);
+                                    key = (Convert.ToDouble(key, CultureInfo.InvariantCulture) + 1).ToString("#000.0#", CultureInfo.InvariantCulture);
                                 }
                                 // The first free key ends the search; if all 20 are taken, the
                                 // flag stays false and this reading is not stored.
@@ -688,11 +688,13 @@ namespace IndustrialDashboard
                     {
                         bool ContainsKey;
 
-                        // Unlike analog keys, digital keys are not run through the #000.0# format,
-                        // so on a numeric axis they are the Start and End text as stored.
+                        // Like analog keys, digital keys on a numeric axis are run through the
+                        // #000.0# format, so readings at the same X share a row.
                         string key = digitals[i]["Start"].ToString() ;
                         if (XAxisIsTime)
                             key = Convert.ToDateTime(digitals[i]["Start"]).Ticks.ToString();
+                        else
+                            key = Convert.ToDouble(key).ToString("#000.0#", CultureInfo.InvariantCulture);
                         // Checked before the lookup; the Start entry marks the point where the
                         // signal turns on.
                         ContainsKey = p_table.ContainsKey(key);
@@ -718,15 +720,15 @@ namespace IndustrialDashboard
                             else
                                 value = "";
                             // When the key is shared with another series, this ID joins its map.
-                            // If the same ID is already at that key, the Start moves one tick
-                            // later into a new map; that Int64 conversion only succeeds for tick
-                            // keys, and Add throws if the shifted key is also taken, both ending
-                            // in the catch and a null result.
+                            // If the same ID is already at that key, the Start moves one unit
+                            // later into a new map, one tick or 1.0 as for analogs; Add throws if
+                            // the shifted key is also taken, ending in the catch and a null
+                            // result.
                             if (ContainsKey )
                             {
                                 if (p_table[key].ContainsKey(ID))
                                 {
-                                    key = (Convert.ToInt64(key) + 1).ToString();
+                                    key = XAxisIsTime ? (Convert.ToInt64(key) + 1).ToString() : (Convert.ToDouble(key, CultureInfo.InvariantCulture) + 1).ToString("#000.0#", CultureInfo.InvariantCulture);
                                     Dictionary<string, string> dic = new Dictionary<string, string>();
                                     dic.Add(ID, value);
                                     p_table.Add(key, dic);
@@ -752,6 +754,8 @@ namespace IndustrialDashboard
                         key = digitals[i]["End"].ToString();
                         if (XAxisIsTime)
                             key = Convert.ToDateTime(digitals[i]["End"]).Ticks.ToString();
+                        else
+                            key = Convert.ToDouble(key).ToString("#000.0#", CultureInfo.InvariantCulture);
                         // The ID check inside repeats the one above; tagID already equals ID at
                         // this point, so Display carries over from the Start step.
                         if (p_table.ContainsKey(key))
@@ -828,6 +832,8 @@ namespace IndustrialDashboard
                             string key = events[i]["XValue"].ToString();
                             if (XAxisIsTime)
                                 key = Convert.ToDateTime(events[i]["XValue"]).Ticks.ToString();
+                            else
+                                key = Convert.ToDouble(key).ToString("#000.0#", CultureInfo.InvariantCulture);
                             // The row index makes each ID unique even when types repeat, for
                             // example type Alarm at index 3 gives Alarm_Event_3. That is why
                             // adding to an existing key's map cannot collide and why events never
@@ -1295,7 +1301,7 @@ namespace IndustrialDashboard
                                 // A variable without a Name key gets a positional label, for
                                 // example the third variable becomes Col_2.
                                 var col = tableVariables[i].ContainsKey("Name") ? tableVariables[i]["Name"].ToString() : "Col_" + i;
-                                data.InnerHtml = col;
+                                data.InnerText = col;
                                 cell.Controls.Add(data);
                                 row.Controls.Add(cell);
 
@@ -1315,7 +1321,7 @@ namespace IndustrialDashboard
                                 data.Attributes.Add("ss:Type", "String");
 
                                 var col = tableVariables[i].ContainsKey("Name") ? tableVariables[i]["Name"].ToString() : "Col_" + i;
-                                data.InnerHtml = col;
+                                data.InnerText = col;
                                 cell.Controls.Add(data);
                                 row.Controls.Add(cell);
                                 // A single-column header advances by one; its MergeDown covers the
@@ -1527,7 +1533,7 @@ namespace IndustrialDashboard
                                             if (tag.Active)
                                             {
                                                 cell.Attributes.Add("ss:StyleID", "IndustrialChart." + tag.ID.ToString());
-                                                data.InnerHtml = Data;
+                                                data.InnerText = Data;
                                                 tag.Value = Data;
                                             }
 
@@ -1551,7 +1557,7 @@ namespace IndustrialDashboard
                                                 cell.Attributes.Add("ss:StyleID", "IndustrialChart." + tag.ID.ToString());
                                                 // A remembered description is repeated; without one
                                                 // the on state is shown as 1.
-                                                data.InnerHtml = (tag.Value != null && tag.Value != "") ? tag.Value : "1";
+                                                data.InnerText = (tag.Value != null && tag.Value != "") ? tag.Value : "1";
                                             }
                                             else
                                             {
@@ -1585,14 +1591,14 @@ namespace IndustrialDashboard
                                                 data.Attributes.Add("ss:Type", "String");
                                                 cell.Attributes.Add("ss:StyleID", "IndustrialChart.Event");
 
-                                                data.InnerHtml = pair.Value[EventKeys[i]].ToString();
+                                                data.InnerText = pair.Value[EventKeys[i]].ToString();
                                                 cell.Controls.Add(data);
                                                 row.Controls.Add(cell);
                                                 any = true;
                                                 header = true;
                                             }
                                             else
-                                                data.InnerHtml += ", " + pair.Value[EventKeys[i]].ToString();
+                                                data.InnerText += ", " + pair.Value[EventKeys[i]].ToString();
                                         }
                                     }
                                 }
