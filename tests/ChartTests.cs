@@ -123,7 +123,7 @@ public class ChartTests
         string row(string x, string value, string door, string events) => "<Row><Cell ss:StyleID=\"IndustrialChart.AxisX\"><Data ss:Type=\"Number\">" + x
             + "</Data></Cell><Cell ss:StyleID=\"IndustrialChart.Value\"><Data ss:Type=\"Number\">" + value + "</Data></Cell>" + door
             + "<Cell ss:StyleID=\"IndustrialChart.Event\"><Data ss:Type=\"String\">" + events + "</Data></Cell></Row>";
-        Assert.Contains(row("007.5", "1", "<Cell ss:StyleID=\"IndustrialChart.2\"><Data ss:Type=\"String\">Open &amp; shut</Data></Cell>", "&lt;Hot&gt;"), workbook);
+        Assert.Contains(row("007.5", "1", "<Cell ss:StyleID=\"IndustrialChart.DigitalOn\"><Data ss:Type=\"String\">Open &amp; shut</Data></Cell>", "&lt;Hot&gt;"), workbook);
         string off = "<Cell ss:StyleID=\"IndustrialChart.DigitalOff\"><Data ss:Type=\"String\">0</Data></Cell>";
         Assert.Contains(row("1234.0", "2", off, ""), workbook);
         Assert.Contains(row("500.0", "5", off, ""), workbook);
@@ -143,16 +143,24 @@ public class ChartTests
     [Fact]
     public void ChartXYPivotsNumericReadingsIntoExcelRows()
     {
-        DataSet ds = DS(T("Map", "TableIndex,Name", R(1, "Variables"), R(2, "AnalogValues"), R(3, "Options")),
-            T("Variables", "ID,Name,IsDigital", R(1, "Temperature", false), R(2, "Pressure", false)),
+        DataSet ds = DS(T("Map", "TableIndex,Name", R(1, "Variables"), R(2, "AnalogValues"), R(3, "Options"), R(4, "DigitalValues"), R(5, "Events")),
+            T("Variables", "ID,Name,IsDigital", R(1, "Temperature", false), R(2, "Pressure", false), R(4, "Valve", true)),
             T("AnalogValues", "ID,XValue,YValue", R(1, 5.0, 1520.5), R(2, 5.0, 1.2), R(1, 12.5, 1525.0), R(3, 20.0, 9.0)),
-            T("Options", "Name,IndustrialChart.Value", R("axisxistime", false)));
+            T("Options", "Name,IndustrialChart.Value", R("axisxistime", false)),
+            T("DigitalValues", "ID,Start,End,Description", R(4, 5.0, 12.5, "Open")), T("Events", "XValue,EventType,Description", R(12.5, "Tap", "Tapped")));
         var chart = (IndustrialChartXY)new IndustrialChartXY().GenerateResponse(ds, "en-US");
-        Assert.Equal(new[] { "Options", "Variables", "AnalogValues" }, new List<string>(chart.Data.Keys));
+        Assert.Equal(new[] { "Options", "Variables", "AnalogValues", "DigitalValues", "Events" }, new List<string>(chart.Data.Keys));
         string workbook = new IndustrialChartXY().GetExcelChunk(Stream(chart), "en-US").Workbook;
         string cell(string style, string type, string v) => "<Cell ss:StyleID=\"IndustrialChart." + style + "\"><Data ss:Type=\"" + type + "\">" + v + "</Data></Cell>";
         Assert.EndsWith("<Row></Row><Row>" + cell("AxisX", "Number", "005.0") + cell("Value", "Number", "1520.5") + cell("Value", "Number", "1.2")
-            + "</Row><Row>" + cell("AxisX", "Number", "012.5") + cell("Value", "Number", "1525") + cell("Value", "String", "") + "</Row></Table>", workbook);
+            + cell("DigitalOn", "String", "Open") + cell("Event", "String", "")
+            + "</Row><Row>" + cell("AxisX", "Number", "012.5") + cell("Value", "Number", "1525") + cell("Value", "String", "")
+            + cell("DigitalOff", "String", "") + cell("Event", "String", "Tapped") + "</Row></Table>", workbook);
+        // Milliseconds on the default time axis, and variables without IsDigital.
+        var milliseconds = new IndustrialChartXY(DS(T("Map", "TableIndex,Name", R(1, "Variables"), R(2, "AnalogValues")),
+            T("Variables", "ID,Name", R(1, "T")), T("AnalogValues", "ID,XValue,YValue", R(1, 1000m, 2.0))));
+        Assert.Equal(new DateTime(10000000).ToLocalTime(), milliseconds.Data["AnalogValues"][0]["XValue"]);
+        Assert.EndsWith(cell("Value", "Number", "2") + "</Row></Table>", new IndustrialChartXY().GetExcelChunk(Stream(milliseconds)).Workbook);
         Assert.Empty(new IndustrialChartXY(new DataSet()).Data);
         Assert.StartsWith("Couldn't get proper data", Assert.Throws<Exception>(() => new IndustrialChartXY().GetExcelChunk(Stream("[]"))).Message);
     }

@@ -1211,10 +1211,9 @@ namespace IndustrialDashboard
                                 //recupera la columna de la tabla
                                 column = new HtmlGenericControl("Column");
                                 // width attribute
-                                if (!Convert.ToBoolean(tableVariables[i]["IsDigital"]))
+                                if (!(tableVariables[i].ContainsKey("IsDigital") && Convert.ToBoolean(tableVariables[i]["IsDigital"])))
                                 {
-                                    // IsDigital must be present and convertible here too, unlike
-                                    // in GetTags where its absence means Analog.
+                                    // As in GetTags, a missing IsDigital means Analog.
                                     column.Attributes.Add("ss:Width", "140");
                                 }
                                 else
@@ -1528,11 +1527,11 @@ namespace IndustrialDashboard
                                             tag.Value = Data;
 
                                             // The on state uses the per-variable style from
-                                            // variableColors; a variable without a color there
-                                            // points at a style ID that was not written.
+                                            // variableColors, or DigitalOn for a variable without
+                                            // a color there.
                                             if (tag.Active)
                                             {
-                                                cell.Attributes.Add("ss:StyleID", "IndustrialChart." + tag.ID.ToString());
+                                                cell.Attributes.Add("ss:StyleID", variableColors.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
                                                 data.InnerText = Data;
                                                 tag.Value = Data;
                                             }
@@ -1554,7 +1553,7 @@ namespace IndustrialDashboard
                                             // and Value from row to row within this export.
                                             if (tag.Active)
                                             {
-                                                cell.Attributes.Add("ss:StyleID", "IndustrialChart." + tag.ID.ToString());
+                                                cell.Attributes.Add("ss:StyleID", variableColors.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
                                                 // A remembered description is repeated; without one
                                                 // the on state is shown as 1.
                                                 data.InnerText = (tag.Value != null && tag.Value != "") ? tag.Value : "1";

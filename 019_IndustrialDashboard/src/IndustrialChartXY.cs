@@ -174,10 +174,9 @@ namespace IndustrialDashboard
                                         {
                                             switch (dr.ItemArray[i].GetType().ToString().ToUpper())
                                             {
-                                                // The type name is compared in upper case, so this
-                                                // label is matched against the upper-cased runtime
-                                                // type name.
-                                                case "DECIMAL": //If we receive a decimal like date, convert it back to date
+                                                // The label is the upper-cased full runtime type
+                                                // name.
+                                                case "SYSTEM.DECIMAL": //If we receive a decimal like date, convert it back to date
                                                     // A time XValue sent as a number is taken as
                                                     // milliseconds and multiplied by 10000 to get
                                                     // DateTime ticks. For example, 1000 becomes
@@ -185,7 +184,7 @@ namespace IndustrialDashboard
                                                     // DateTime epoch. The result is then shifted to
                                                     // server local time.
                                                     if (XAxisIsTime)
-                                                        row.Add(columnNames[i].ToString(), (new DateTime((((long)dr.ItemArray[i])) * 10000)).ToLocalTime());
+                                                        row.Add(columnNames[i].ToString(), (new DateTime(Convert.ToInt64(dr.ItemArray[i]) * 10000)).ToLocalTime());
                                                     else
                                                         row.Add(columnNames[i].ToString(), dr.ItemArray[i]);
                                                     break;
@@ -376,6 +375,7 @@ namespace IndustrialDashboard
                         string x = digitals[i]["Start"].ToString();
 
                         if (XAxisIsTime) x = ((DateTime)digitals[i]["Start"]).Ticks.ToString();
+                        else x = Convert.ToDouble(x).ToString("#000.0#", CultureInfo.InvariantCulture);
                         bool containsKey = pivot.ContainsKey(x);
 
                         string tagID = digitals[i]["ID"].ToString();
@@ -390,12 +390,12 @@ namespace IndustrialDashboard
                             string desc = digitals[i]["Description"] != null ? digitals[i]["Description"].ToString() : "";
                             if (containsKey)
                             {
-                                // The same tag already has a mark at this instant, so this Start
-                                // is moved one tick later to keep both marks. This shift only
-                                // makes sense for tick keys.
+                                // The same tag already has a mark at this X, so this Start is
+                                // moved one tick, or 1.0 on a numeric axis, later to keep both
+                                // marks.
                                 if (pivot[x].ContainsKey(tagID))
                                 {
-                                    x = (Convert.ToInt64(x) + 1).ToString();
+                                    x = XAxisIsTime ? (Convert.ToInt64(x) + 1).ToString() : (Convert.ToDouble(x, CultureInfo.InvariantCulture) + 1).ToString("#000.0#", CultureInfo.InvariantCulture);
                                     Dictionary<string, string> row = new Dictionary<string, string>();
                                     row.Add(tagID, desc);
                                     pivot.Add(x, row);
@@ -415,6 +415,7 @@ namespace IndustrialDashboard
 
                         x = digitals[i]["End"].ToString();
                         if (XAxisIsTime) x = ((DateTime)digitals[i]["End"]).Ticks.ToString();
+                        else x = Convert.ToDouble(x).ToString("#000.0#", CultureInfo.InvariantCulture);
 
                         // The End mark reuses tagID and the cached lookup from the Start of the
                         // same row.
@@ -471,6 +472,7 @@ namespace IndustrialDashboard
 
                         string x = events[i]["XValue"].ToString();
                         if (XAxisIsTime) x = ((DateTime)events[i]["XValue"]).Ticks.ToString();
+                        else x = Convert.ToDouble(x).ToString("#000.0#", CultureInfo.InvariantCulture);
                         // The row index is appended to the key, so two events of the same type at
                         // the same X stay separate and Add does not collide.
                         string key = events[i]["EventType"].ToString() + "_Event_" + i;
@@ -590,7 +592,7 @@ namespace IndustrialDashboard
             {
                 // Collects one fill colour per digital variable with a LineColor. These become
                 // styles named "IndustrialChart." plus the tag ID, which the digital cells use
-                // while the tag is on.
+                // while the tag is on; a tag without one uses DigitalOn.
                 if (res.Data.ContainsKey("Variables"))
                 {
                     int i = 0;
@@ -735,7 +737,7 @@ namespace IndustrialDashboard
                             for (int i = 0; i < variables.Count; i++)
                             {
                                 column = new HtmlGenericControl("Column");
-                                if (!Convert.ToBoolean(variables[i]["IsDigital"]))
+                                if (!(variables[i].ContainsKey("IsDigital") && Convert.ToBoolean(variables[i]["IsDigital"])))
                                     column.Attributes.Add("ss:Width", "140");
                                 else
                                     column.Attributes.Add("ss:Width", "80");
@@ -884,7 +886,7 @@ namespace IndustrialDashboard
                                             tag.Value = value;
                                             if (tag.Active)
                                             {
-                                                td.Attributes.Add("ss:StyleID", "IndustrialChart." + tag.ID.ToString());
+                                                td.Attributes.Add("ss:StyleID", colorTags.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
                                                 data.InnerText = value;
                                                 tag.Value = value;
                                             }
@@ -903,7 +905,7 @@ namespace IndustrialDashboard
                                             // as a filled band.
                                             if (tag.Active)
                                             {
-                                                td.Attributes.Add("ss:StyleID", "IndustrialChart." + tag.ID.ToString());
+                                                td.Attributes.Add("ss:StyleID", colorTags.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
                                                 data.InnerText = tag.Value;
                                             }
                                             else
@@ -947,7 +949,7 @@ namespace IndustrialDashboard
                                         }
                                     }
                                 }
-                                if (!empty && first)
+                                if (!empty && events != null && events.Count > 0)
                                 {
                                     td = new HtmlGenericControl("Cell");
                                     data = new HtmlGenericControl("Data");
