@@ -72,12 +72,14 @@ public class ServiceTests
             Log.Info("plain");
             Log.IPLength = Log.eIPLength.Mixed;
             Log.Warn("mixed");
+            Log.Warn("warned", new Exception("late"));
             Log.DisplayMethods = true;
             Log.Error("with method", new Exception("boom"));
             string[] messages = memory.GetEvents().Select(e => e.RenderedMessage).ToArray();
             Assert.Equal(new string(' ', 15) + " plain", messages[0]);
             Assert.Equal(" mixed", messages[1]);
-            Assert.StartsWith(" #LogPadsTheAddressColumnAndTheC" + "with method \n\rException Message: boom", messages[2]);
+            Assert.Equal(" warned Exception Message: late", messages[2]);
+            Assert.StartsWith(" #LogPadsTheAddressColumnAndTheC" + "with method \n\rException Message: boom", messages[3]);
             Assert.Equal(new[] { "", "" }, new[] { HostRequest.GetClientIPAddress(), HostRequest.GetHostName() });
         }
         finally

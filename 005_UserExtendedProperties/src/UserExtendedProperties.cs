@@ -2,7 +2,7 @@
  * Runs one SQL batch that maps a login to its database user, walks that user's role memberships
  * recursively, and pairs each role found with extended properties defined on database users. A
  * SqlDataAdapter fills the results into a DataSet that is returned. On any exception the method
- * returns null instead.
+ * logs it, with the password masked in the connection string, and returns null instead.
  */
 using System;
 using System.Data;
@@ -23,7 +23,7 @@ namespace UserExtendedProperties
             // catch, so callers receive null rather than an exception.
             try
             {
-                SqlConnection objCon = new SqlConnection();
+                using SqlConnection objCon = new SqlConnection();
                 objCon.ConnectionString = ConnectionString;
                 objCon.Open();
                 string query = "";
@@ -62,7 +62,7 @@ namespace UserExtendedProperties
                 objCon.Close();
                 return custSet;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // Captures everything after "Password=" up to the next semicolon, allowing spaces
                 // around the equals sign.
@@ -73,6 +73,7 @@ namespace UserExtendedProperties
                 {
                     ConnectionString = expr.Replace(ConnectionString.ToString(), "Password=*********");
                 }
+                LogHelper.Log.Error("GetUserExtendedProperties failed. ConnectionString: " + ConnectionString, ex);
                 return null;
             }
         }

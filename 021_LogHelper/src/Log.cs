@@ -226,8 +226,7 @@ namespace LogHelper
         }
 
         /// <summary>
-        /// Warn variant that takes an exception. Only the branch with method names includes
-        /// exception.Message in the entry.
+        /// Warn variant that takes an exception. Both branches add exception.Message to the entry.
         /// </summary>
         public static void Warn(string Message, Exception exception)
         {
@@ -240,13 +239,13 @@ namespace LogHelper
                 {
                     functionName = new StackFrame(1).GetMethod().Name;
                     functionName = StrFn.FillSliceStringWith(functionName, MethodLength, StrFn.enumPad.right, " ");
-                    // A null exception throws here. The catch then records the
-                    // NullReferenceException instead of the intended entry.
+                    // A null exception throws here and in the branch below. The catch then
+                    // records the NullReferenceException instead of the intended entry.
                     iLog.Warn(strIP + " #" + functionName + Message + " Exception Message: " + exception.Message);
                 }
                 else
                 {
-                    iLog.Warn(strIP + " " + Message + "");
+                    iLog.Warn(strIP + " " + Message + " Exception Message: " + exception.Message);
                 }
             }
             catch (Exception ex)
@@ -376,7 +375,7 @@ namespace LogHelper
                         + "Data: " + exception.Data);
                 }
                 else
-                    iLog.Fatal(strIP + " " + strIP + " " + Message + ".\n\r"
+                    iLog.Fatal(strIP + " " + Message + ".\n\r"
                     + "Message: " + exception.Message + "\n\r"
                     + "Source: " + exception.Source + "\n\r"
                     + "StackTrace: " + exception.StackTrace + "\n\r"
