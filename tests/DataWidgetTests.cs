@@ -50,12 +50,14 @@ public class DataWidgetTests
     }
 
     [Fact]
-    public void TreeSwallowsBadTablesButNotAMissingObjectType()
+    public void TreeThrowsOnBadTablesAndAMissingObjectType()
     {
         var empty = (IndustrialTree)new IndustrialTree().GenerateResponse(DS(T("Type", "ObjectType", R("Other"))));
         Assert.Empty(empty.Nodes);
-        Assert.Empty((List<IndustrialTree.Node>)new IndustrialTree().GenerateResponse(DS(T("Type", "ObjectType", R("TreeGetNodeChildren")))));
-        Assert.Empty((List<IndustrialTree.Category>)new IndustrialTree().GenerateResponse(DS(T("Type", "ObjectType", R("TreeGetNodesCategories")), T("C", "CategoryID", R(1)))));
+        Assert.Throws<IndexOutOfRangeException>(() => new IndustrialTree().GenerateResponse(DS(T("Type", "ObjectType", R("TreeGetNodeChildren")))));
+        Assert.Throws<ArgumentException>(() => new IndustrialTree().GenerateResponse(DS(T("Type", "ObjectType", R("TreeGetNodesCategories")), T("C", "CategoryID", R(1)))));
+        Assert.Throws<FormatException>(() => new IndustrialTree().GenerateResponse(DS(T("Type", "ObjectType", R("TreeGetNodeChildren")),
+            T("Nodes", "NodeID,ParentID,Description,Color,ChildrenActive,LastUpdated,Code,isActive,CategoryID", R(2, 1, "Melt", "red", 3, "now", "MS", "yes", 7)))));
         Assert.Throws<ArgumentException>(() => new IndustrialTree().GenerateResponse(DS(T("Type", "Kind", R("TreeAddNode")))));
         Assert.Null(new IndustrialTree().GetExcelChunk(System.IO.Stream.Null, "en-US").Workbook);
     }

@@ -4,8 +4,8 @@
  * DataSet. Its constructor calls FillIndustrialTree, which reads that type and passes the second
  * table to one of three row readers, each appending to its own list. GenerateResponse then reads
  * the type again and returns the matching list, or the whole new object when no type matches.
- * Errors while filling are swallowed, so bad input leaves the lists empty or partly filled rather
- * than throwing.
+ * Errors while filling are logged and thrown on to the caller, so bad input is never mistaken for
+ * an empty result.
  */
 using System;
 using System.Collections.Generic;
@@ -202,7 +202,7 @@ namespace IndustrialDashboard
 
                 // ToUpper makes the match case-insensitive, so "TreeAddNode" selects the add-node
                 // case. A missing second table makes Tables[1] throw, which the catch below
-                // absorbs, leaving every list empty.
+                // logs and throws on.
                 switch (ObjectType.ToUpper())
                 {
                     case "TREEGETNODECHILDREN":
@@ -221,12 +221,12 @@ namespace IndustrialDashboard
                         break;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Log.Error(ex.Message, ex); throw; }
         }
 
         /// <summary>
-        /// Rows with a DBNull CategoryID are skipped. A missing column throws inside the loop, so
-        /// rows read before it stay in Categories and the rest are dropped.
+        /// Rows with a DBNull CategoryID are skipped. A missing column or a value that does not
+        /// convert throws on to the caller.
         /// </summary>
         private void TreeGetNodesCategories(DataTable dt)
         {
@@ -249,7 +249,7 @@ namespace IndustrialDashboard
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
         /// <summary>
         /// Collects the NodeID of every row whose NodeID is not DBNull; GenerateResponse returns
@@ -271,7 +271,7 @@ namespace IndustrialDashboard
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
         /// <summary>
         /// Reads full node rows into Nodes, serving both the children and last-updated requests; a
@@ -323,6 +323,7 @@ namespace IndustrialDashboard
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
