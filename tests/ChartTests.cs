@@ -21,11 +21,11 @@ public class ChartTests
     public void GridFlattensTheMatrixAndExportsItToExcel()
     {
         var grid = (IndustrialGrid)new IndustrialGrid().GenerateResponse(Grid(
-            T("Matrix", " Heat!al ,Temp@Min!ar,Temp@Max!ar,Start!dt,Hidden!nx,Weight!he",
-                R("H1<b>", "1520.5", "1580", "2026-12-24 08:00", "x", 1.5), R("H&#2", "1510", "1575!ft!GreenNoClick", "2026-12-25", "y", 2.25)),
-            T("Options", "Name,Value", R("Title", "Heats")), T("Layout", "Name,Value", R("DefaultColumn", "Type:DateTime,Format:dd/MM/yyyy"))), "en-US");
+            T("Matrix", " Heat & Co!al ,Temp@Min!ar,Temp@Max!ar,Start!dt,Hidden!nx,Weight!he",
+                R("H1<b> & A", "1520.5", "1,580", "2026-12-24 08:00", "x", 1.5), R("H&#2", "1510", "1575!ft!GreenNoClick", "2026-12-25", "y", 2.25)),
+            T("Options", "Name,Value", R("Title", "Heats")), T("Layout", "Name,Value", R("DefaultColumn", "Type:DateTime,Format:dd/MM/yyyy HH:mm"))), "en-US");
         Assert.Equal(6, grid.Data["Columns"]);
-        Assert.Equal(new[] { "Heat!al", "Temp@Min!ar", "Temp@Max!ar", "Start!dt", "Hidden!nx", "Weight!he", "H1&#60;b&#62;", "1520.5", "1580", "2026-12-24 08:00", "x", "1.5" },
+        Assert.Equal(new[] { "Heat & Co!al", "Temp@Min!ar", "Temp@Max!ar", "Start!dt", "Hidden!nx", "Weight!he", "H1&#60;b&#62; & A", "1520.5", "1,580", "2026-12-24 08:00", "x", "1.5" },
             ((List<string>)grid.Data["Matrix"]).GetRange(0, 12));
         Assert.Equal("H&amp#2", ((List<string>)grid.Data["Matrix"])[12]);
         Assert.False(grid.Data.ContainsKey("Metadata"));
@@ -34,16 +34,16 @@ public class ChartTests
         WidgetInterface.ExcelChunk chunk = grid.GetExcelChunk(Stream(grid), "en-US");
         Assert.Contains("<Style ss:ID=\"IndustrialGrid.DCS\" >", chunk.Style);
         Assert.Equal("<Table><Column ss:Width=\"60\"></Column><Column ss:Width=\"60\"></Column><Column ss:Width=\"60\"></Column><Column ss:Width=\"60\"></Column><Column ss:Width=\"60\"></Column>"
-            + "<Row><Cell ss:StyleID=\"IndustrialGrid.DH\" ss:Index=\"1\" ss:MergeDown=\"1\"><Data ss:Type=\"String\">Heat</Data></Cell>"
+            + "<Row><Cell ss:StyleID=\"IndustrialGrid.DH\" ss:Index=\"1\" ss:MergeDown=\"1\"><Data ss:Type=\"String\">Heat &amp; Co</Data></Cell>"
             + "<Cell ss:StyleID=\"IndustrialGrid.DH\" ss:Index=\"2\" ss:MergeAcross=\"1\"><Data ss:Type=\"String\">Temp</Data></Cell>"
             + "<Cell ss:StyleID=\"IndustrialGrid.DH\" ss:Index=\"4\" ss:MergeDown=\"1\"><Data ss:Type=\"String\">Start</Data></Cell>"
             + "<Cell ss:StyleID=\"IndustrialGrid.DH\" ss:Index=\"5\" ss:MergeDown=\"1\"><Data ss:Type=\"String\">Weight</Data></Cell></Row>"
             + "<Row><Cell ss:Index=\"2\" ss:StyleID=\"IndustrialGrid.DH\"><Data ss:Type=\"String\">Min</Data></Cell><Cell ss:Index=\"3\" ss:StyleID=\"IndustrialGrid.DH\"><Data ss:Type=\"String\">Max</Data></Cell></Row>"
-            + "<Row><Cell ss:StyleID=\"IndustrialGrid.DIAL\"><Data ss:Type=\"String\">H1&#60;b&#62;</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DIAR\"><Data ss:Type=\"Number\">1520.5</Data></Cell>"
-            + "<Cell ss:StyleID=\"IndustrialGrid.DIAR\"><Data ss:Type=\"Number\">1580</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DID\"><Data ss:Type=\"String\">24/12/2026</Data></Cell>"
+            + "<Row><Cell ss:StyleID=\"IndustrialGrid.DIAL\"><Data ss:Type=\"String\">H1&lt;b&gt; &amp; A</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DIAR\"><Data ss:Type=\"Number\">1520.5</Data></Cell>"
+            + "<Cell ss:StyleID=\"IndustrialGrid.DIAR\"><Data ss:Type=\"String\">1,580</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DID\"><Data ss:Type=\"String\">24/12/2026 08:00</Data></Cell>"
             + "<Cell ss:StyleID=\"IndustrialGrid.DH\"><Data ss:Type=\"Number\">1.5</Data></Cell></Row>"
-            + "<Row><Cell ss:StyleID=\"IndustrialGrid.DPAL\"><Data ss:Type=\"String\">H&amp#2</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DPAR\"><Data ss:Type=\"Number\">1510</Data></Cell>"
-            + "<Cell ss:StyleID=\"IndustrialGrid.DCS\"><Data ss:Type=\"Number\">1575</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DPD\"><Data ss:Type=\"String\">25/12/2026</Data></Cell>"
+            + "<Row><Cell ss:StyleID=\"IndustrialGrid.DPAL\"><Data ss:Type=\"String\">H&amp;#2</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DPAR\"><Data ss:Type=\"Number\">1510</Data></Cell>"
+            + "<Cell ss:StyleID=\"IndustrialGrid.DCS\"><Data ss:Type=\"Number\">1575</Data></Cell><Cell ss:StyleID=\"IndustrialGrid.DPD\"><Data ss:Type=\"String\">25/12/2026 00:00</Data></Cell>"
             + "<Cell ss:StyleID=\"IndustrialGrid.DH\"><Data ss:Type=\"Number\">2.25</Data></Cell></Row></Table>", chunk.Workbook);
     }
 

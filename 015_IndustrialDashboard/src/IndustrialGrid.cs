@@ -207,18 +207,15 @@ namespace IndustrialDashboard
         /// Reads the map from dt and returns true only when dt has both a TableIndex and a Name
         /// column (compared case-insensitively) and every row was added. Because the caller passes
         /// the link field by ref, l and link are the same variable, so creating link here also
-        /// gives l its dictionary. A non-numeric or null TableIndex, or an index that appears
-        /// twice, is logged and yields false, and entries added before the failure stay in link.
+        /// gives l its dictionary; it is created afresh on every fill. A non-numeric or null
+        /// TableIndex, or an index that appears twice, is logged and thrown on to the caller.
         /// </summary>
         private bool FillLinkDictionary(DataTable dt, ref Dictionary<int, string> l)
         {
             bool result = false;
             try
             {
-                if (l == null)
-                {
-                    link = new Dictionary<int, string>();
-                }
+                link = new Dictionary<int, string>();
                 if (dt != null)
                 {
                     bool hasTableIndex = false;
@@ -257,6 +254,7 @@ namespace IndustrialDashboard
             {
                 LogHelper.Log.Warn(e.Message, e);
                 LogHelper.Log.Error(e.Message, e);
+                throw;
             }
             return result;
         }
@@ -655,11 +653,11 @@ namespace IndustrialDashboard
                         Dictionary<string, string> layoutaux = new Dictionary<string, string>();
                         for (int i = 0; i < lower.Length; i++)
                         {
-                            // The value is the text between the first and second colon, so a
-                            // format such as HH:mm keeps only HH. A pair with no colon makes the
-                            // [1] index throw, and a repeated key makes Add throw; both end in the
-                            // catch below.
-                            layoutaux.Add(lower[i].ToString().Split(':')[0], lower[i].ToString().Split(':')[1]);
+                            // The value is all the text after the first colon, so a format such
+                            // as HH:mm is kept whole. A pair with no colon makes the [1] index
+                            // throw, and a repeated key makes Add throw; both end in the catch
+                            // below.
+                            layoutaux.Add(lower[i].ToString().Split(':')[0], lower[i].ToString().Split(new[] { ':' }, 2)[1]);
                         }
 
                         Layout.Add(item.Key, layoutaux);
@@ -725,9 +723,9 @@ namespace IndustrialDashboard
 
                                 TableCell.Attributes.Add("ss:MergeDown", "1");
                                 if (col.IndexOf('!') != -1)
-                                    TableData.InnerHtml = col.Substring(0, col.IndexOf('!'));
+                                    TableData.InnerText = col.Substring(0, col.IndexOf('!'));
                                 else
-                                    TableData.InnerHtml = col;
+                                    TableData.InnerText = col;
                             }
                             else
                             {
@@ -740,7 +738,7 @@ namespace IndustrialDashboard
                                 TableData.Attributes.Add("ss:Type", "String");
                                 TableCell.Attributes.Add("ss:Index", colSpan2.ToString());
                                 TableCell.Controls.Add(TableData);
-                                TableData.InnerHtml = col.Substring(0, col.IndexOf('@'));
+                                TableData.InnerText = col.Substring(0, col.IndexOf('@'));
 
                                 // When the top text equals that of the previous @ group, that cell
                                 // widens instead: ss:MergeAcross is set again with the running
@@ -787,7 +785,7 @@ namespace IndustrialDashboard
                                 else
                                     stopPoint = stopPoint - startPoint;
 
-                                TableData.InnerHtml = col.Substring(startPoint, stopPoint);
+                                TableData.InnerText = col.Substring(startPoint, stopPoint);
                                 HeadersRow2.Controls.Add(TableCell);
                             }
                             HTMLtable.Controls.Add(HeadersRow);
@@ -905,10 +903,12 @@ namespace IndustrialDashboard
                                 col = ApplyLayoutFormat(StyleCol, col, Layout);
                             }
 
-                            TableFinalData.InnerHtml = col;
-                            // The Data type comes from the final text. Anything the invariant
-                            // culture parses as a double, such as 12.5 or 1,234, is a Number,
-                            // while empty text and words stay String.
+                            // toStringMatrix's escapes are undone, in reverse order, and the
+                            // text is written encoded for the markup.
+                            TableFinalData.InnerText = col.Replace("&#60;", "<").Replace("&#62;", ">").Replace("&amp#", "&#");
+                            // The Data type comes from the final text. A plain invariant number
+                            // such as 12.5 is a Number, while 1,234, empty text and words stay
+                            // String.
                             if (IsNumeric(col))
                             {
                                 TableFinalData.Attributes.Add("ss:Type", "Number");
@@ -1044,8 +1044,9 @@ namespace IndustrialDashboard
         }
 
         /// <summary>
-        /// Parses with NumberStyles.Any and the invariant culture, so signs, thousands separators,
-        /// exponents, surrounding spaces and parentheses are accepted; (12) parses as -12.
+        /// Parses with NumberStyles.Float and the invariant culture, so signs, exponents and
+        /// surrounding spaces are accepted, while thousands separators and parentheses are not,
+        /// since a Number cell must hold plain digits.
         /// Convert.ToString turns null into an empty string, which fails to parse and gives false.
         /// </summary>
         private static bool IsNumeric(object Expression)
@@ -1056,7 +1057,7 @@ namespace IndustrialDashboard
                 double retNum;
 
                 isNum = Double.TryParse(Convert.ToString(Expression),
-                System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
+                System.Globalization.NumberStyles.Float, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
                 return isNum;
             }
             catch

@@ -955,9 +955,9 @@ namespace IndustrialDashboard
             // Variable to collect the Return value of the TryParse method.
             try
             {
-                // Parses with NumberStyles.Any under the invariant culture, so text like 1,234 or
-                // a value with surrounding spaces counts as a number, while text like abc does
-                // not. The result decides whether a cell is typed Number or String.
+                // Parses with NumberStyles.Float under the invariant culture, so text like 1.5 or
+                // a value with surrounding spaces counts as a number, while text like 1,234 or abc
+                // does not. The result decides whether a cell is typed Number or String.
                 bool isNum;
 
                 // Define variable to collect out parameter of the TryParse method. If the conversion fails, the out parameter is zero.
@@ -965,7 +965,7 @@ namespace IndustrialDashboard
 
                 // The TryParse method converts a string in a specified style and culture-specific format to its double-precision floating point number equivalent.
                 // The TryParse method does not generate an exception if the conversion fails. If the conversion passes, True is returned. If it does not, False is returned.
-                isNum = Double.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
+                isNum = Double.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Float, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
                 return isNum;
             }
             catch

@@ -986,8 +986,8 @@ namespace IndustrialDashboard
         }
 
         /// <summary>
-        /// Parses with the invariant culture and any number style, so the result matches the
-        /// invariant formatting used for the pivot keys.
+        /// Parses with the invariant culture and the plain float style, so the result matches the
+        /// invariant formatting used for the pivot keys and text such as 1,234 stays a String.
         /// </summary>
         private static bool IsNumeric(object Expression)
         {
@@ -995,7 +995,7 @@ namespace IndustrialDashboard
             {
                 double val;
                 bool ret = double.TryParse(Convert.ToString(Expression),
-                System.Globalization.NumberStyles.Any,
+                System.Globalization.NumberStyles.Float,
                 System.Globalization.NumberFormatInfo.InvariantInfo,
                 out val);
                 return ret;
