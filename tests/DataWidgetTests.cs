@@ -93,7 +93,7 @@ public class DataWidgetTests
             Options(R(1, "EAF", 1, DBNull.Value)), Options(R(DBNull.Value, "Night", "0", "2"))));
         Assert.Equal("[{\"id\":1,\"title\":\"Line\",\"name\":\"line\",\"typesList\":{\"kind\":\"single\"},\"legend\":null,\"parentID\":0,\"Attrib\":{\"width\":120},"
             + "\"options\":[{\"value\":1,\"legend\":\"EAF\",\"defaultSelected\":1,\"parentValue\":null}]},"
-            + "{\"id\":2,\"title\":\"Shift\",\"name\":\"shift\",\"typesList\":{},\"legend\":null,\"parentID\":1,\"Attrib\":{\"model\":\"shift\",\"time\":\"10\"},"
+            + "{\"id\":2,\"title\":\"Shift\",\"name\":\"shift\",\"typesList\":{},\"legend\":null,\"parentID\":1,\"Attrib\":{\"model\":\"shift\",\"time\":\"10:30\"},"
             + "\"options\":[{\"value\":null,\"legend\":\"Night\",\"defaultSelected\":0,\"parentValue\":2}]}]", Json(picker.pickerList));
         Assert.Empty(picker.ParseAttributes("plain text"));
     }

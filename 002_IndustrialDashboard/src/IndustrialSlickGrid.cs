@@ -262,10 +262,11 @@ namespace IndustrialDashboard
                     columnNumber = 0;
                     foreach (var item in row.ItemArray)
                     {
-                        // DateTime values get the fixed "yyyy/MM/dd HH:mm:ss" pattern, which is
-                        // 24-hour and independent of the column type name.
+                        // DateTime values get the fixed "yyyy/MM/dd HH:mm:ss" pattern under the
+                        // invariant culture, which is 24-hour and independent of the column type
+                        // name and of the thread's date and time separators.
                         if (item.GetType() == typeof(DateTime))
-                            matrix[rowNumber, columnNumber] = ((DateTime)item).ToString("yyyy/MM/dd HH:mm:ss");
+                            matrix[rowNumber, columnNumber] = ((DateTime)item).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                         else if (DBNull.Value == item)
                             matrix[rowNumber, columnNumber] = null;
                         else

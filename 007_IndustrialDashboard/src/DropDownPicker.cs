@@ -194,15 +194,15 @@ namespace IndustrialDashboard
                                 try
                                 {
                                     // The key is the text before the first colon with every @
-                                    // removed, and the value is the text between the first and
-                                    // second colons, kept as a string. "@time:10:30" gives time →
-                                    // "10", and " @b:2" after a comma gives the key " b" with its
+                                    // removed, and the value is all the text after the first
+                                    // colon, kept as a string. "@time:10:30" gives time →
+                                    // "10:30", and " @b:2" after a comma gives the key " b" with its
                                     // leading space. A piece with no colon, such as "junk", throws
                                     // IndexOutOfRangeException, and a repeated key throws
                                     // ArgumentException; both reach the outer catch, not the
                                     // FormatException handler.
                                     attribData.Add(keyValue.Split(':')[0].Replace("@", ""),
-                                    keyValue.Split(':')[1]);
+                                    keyValue.Split(new[] { ':' }, 2)[1]);
                                 }
                                 catch (FormatException e)
                                 {

@@ -434,52 +434,52 @@ namespace IndustrialDashboard
                     {
                         case "GETVARIABLES":
 
-                            Log.Debug("           - IndustrialChartConfiguration      - GetVariables. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetVariables. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             rObj = FillVariables(ds);
-                            Log.Debug("           - IndustrialChartConfiguration      - GetVariables Complete. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetVariables Complete. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             break;
 
                         case "GETVARIABLE":
 
-                            Log.Debug("           - IndustrialChartConfiguration      - GetVariable. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetVariable. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             rObj = FillVariable(ds);
-                            Log.Debug("           - IndustrialChartConfiguration      - GetVariable Complete. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetVariable Complete. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             break;
 
                         case "GETVIEWS":
 
-                            Log.Debug("           - IndustrialChartConfiguration      - GetViews. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetViews. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             rObj = FillListViews(ds);
-                            Log.Debug("           - IndustrialChartConfiguration      - GetViews Complete. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetViews Complete. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             break;
 
                         case "GETVIEW":
 
-                            Log.Debug("           - IndustrialChartConfiguration      - GetView. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetView. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             rObj = FillView(ds);
-                            Log.Debug("           - IndustrialChartConfiguration      - GetView Complete. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - GetView Complete. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             break;
 
                         // Returns the first cell of table 1 as a boxed int, the id of the saved
                         // view; a cell holding 42 yields 42.
                         case "UPSERTVIEW":
 
-                            Log.Debug("           - IndustrialChartConfiguration      - UpsertView. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - UpsertView. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             int? id = null;
-                            if (ds.Tables.Count > 1 && ds.Tables[0].Rows.Count > 0)
+                            if (ds.Tables.Count > 1 && ds.Tables[1].Rows.Count > 0)
                             {
                                 rObj = id = Convert.ToInt32(ds.Tables[1].Rows[0][0]);
                             }
-                            Log.Debug("           - IndustrialChartConfiguration      - UpsertView Complete. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
+                            Log.Debug("           - IndustrialChartConfiguration      - UpsertView Complete. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             break;
 
                         // Formats the database time as year/month/day with a 24-hour clock and
                         // milliseconds; a null cell falls back to the server's local clock, and
-                        // rObj stays null when table 0 has no rows.
+                        // rObj stays null when table 1 has no rows.
                         case "GETCURRENTDATETIME":
 
-                            Log.Debug("           - IndustrialChartConfiguration      - GetCurrentDateTime. " + DateTime.Now.ToString("hh:MM:ss.fff ttt"));
-                            if (ds.Tables.Count > 1 && ds.Tables[0].Rows.Count > 0)
+                            Log.Debug("           - IndustrialChartConfiguration      - GetCurrentDateTime. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
+                            if (ds.Tables.Count > 1 && ds.Tables[1].Rows.Count > 0)
                             {
                                 if (ds.Tables[1].Rows[0][0] != DBNull.Value)
                                 {
