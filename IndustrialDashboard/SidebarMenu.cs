@@ -112,27 +112,27 @@ public class SidebarMenu : IWidget
             {
                 // Column positions are looked up by name once per table. A missing column gives a
                 // null DataColumn, and reading its Ordinal throws, which aborts the whole fill.
-                var num = ds.Tables[0].Columns["ID"].Ordinal;
-                var num2 = ds.Tables[0].Columns["URL"].Ordinal;
-                var num3 = ds.Tables[0].Columns["Target"].Ordinal;
-                var num4 = ds.Tables[0].Columns["Enabled"].Ordinal;
-                var num5 = ds.Tables[0].Columns["Name"].Ordinal;
-                var num6 = ds.Tables[0].Columns["AppCode"].Ordinal;
-                var num7 = ds.Tables[0].Columns["Visible"].Ordinal;
-                var num8 = ds.Tables[0].Columns["Image"].Ordinal;
+                var idColumn = ds.Tables[0].Columns["ID"].Ordinal;
+                var urlColumn = ds.Tables[0].Columns["URL"].Ordinal;
+                var targetColumn = ds.Tables[0].Columns["Target"].Ordinal;
+                var enabledColumn = ds.Tables[0].Columns["Enabled"].Ordinal;
+                var nameColumn = ds.Tables[0].Columns["Name"].Ordinal;
+                var appCodeColumn = ds.Tables[0].Columns["AppCode"].Ordinal;
+                var visibleColumn = ds.Tables[0].Columns["Visible"].Ordinal;
+                var imageColumn = ds.Tables[0].Columns["Image"].Ordinal;
                 foreach (DataRow row in ds.Tables[0].Rows)
                 {
                     // Convert.ToString turns a DBNull cell into an empty string, but
                     // Convert.ToInt32 and Convert.ToBoolean throw on DBNull, so ID, Enabled and
                     // Visible must hold values. At this level Name and Image are kept untrimmed.
-                    var menuItem = new MenuItem(Convert.ToInt32(row.ItemArray[num]),
-                        Convert.ToString(row.ItemArray[num6]), Convert.ToString(row.ItemArray[num2]).Trim(),
-                        Convert.ToString(row.ItemArray[num5]), Convert.ToString(row.ItemArray[num3]).Trim(),
-                        Convert.ToString(row.ItemArray[num8]), Convert.ToBoolean(row.ItemArray[num4]),
-                        Convert.ToBoolean(row.ItemArray[num7]));
+                    var menuItem = new MenuItem(Convert.ToInt32(row.ItemArray[idColumn]),
+                        Convert.ToString(row.ItemArray[appCodeColumn]), Convert.ToString(row.ItemArray[urlColumn]).Trim(),
+                        Convert.ToString(row.ItemArray[nameColumn]), Convert.ToString(row.ItemArray[targetColumn]).Trim(),
+                        Convert.ToString(row.ItemArray[imageColumn]), Convert.ToBoolean(row.ItemArray[enabledColumn]),
+                        Convert.ToBoolean(row.ItemArray[visibleColumn]));
                     // The entry keeps the raw AppCode cell while the field gets the normalized
                     // copy.
-                    AppCode = row.ItemArray[num6].ToString().Trim().ToUpper();
+                    AppCode = row.ItemArray[appCodeColumn].ToString().Trim().ToUpper();
                     MenuItems.Add(menuItem);
                 }
 
@@ -142,81 +142,81 @@ public class SidebarMenu : IWidget
                 // between tables.
                 if (ds.Tables.Count > 1)
                 {
-                    num = ds.Tables[1].Columns["ID"].Ordinal;
-                    num2 = ds.Tables[1].Columns["URL"].Ordinal;
-                    num3 = ds.Tables[1].Columns["Target"].Ordinal;
-                    num4 = ds.Tables[1].Columns["Enabled"].Ordinal;
-                    num6 = ds.Tables[1].Columns["AppCode"].Ordinal;
-                    num5 = ds.Tables[1].Columns["Name"].Ordinal;
-                    num7 = ds.Tables[1].Columns["Visible"].Ordinal;
-                    var num9 = ds.Tables[1].Columns["Parent"].Ordinal;
-                    num8 = ds.Tables[1].Columns["Image"].Ordinal;
+                    idColumn = ds.Tables[1].Columns["ID"].Ordinal;
+                    urlColumn = ds.Tables[1].Columns["URL"].Ordinal;
+                    targetColumn = ds.Tables[1].Columns["Target"].Ordinal;
+                    enabledColumn = ds.Tables[1].Columns["Enabled"].Ordinal;
+                    appCodeColumn = ds.Tables[1].Columns["AppCode"].Ordinal;
+                    nameColumn = ds.Tables[1].Columns["Name"].Ordinal;
+                    visibleColumn = ds.Tables[1].Columns["Visible"].Ordinal;
+                    var parentColumn = ds.Tables[1].Columns["Parent"].Ordinal;
+                    imageColumn = ds.Tables[1].Columns["Image"].Ordinal;
                     foreach (DataRow row in ds.Tables[1].Rows)
                     {
-                        var menuDefinition = new MenuDefinition(Convert.ToInt32(row.ItemArray[num]),
-                            Convert.ToString(row.ItemArray[num6]), Convert.ToString(row.ItemArray[num2]).Trim(),
-                            Convert.ToString(row.ItemArray[num5]).Trim(),
-                            Convert.ToString(row.ItemArray[num3]).Trim(), Convert.ToString(row.ItemArray[num8]),
-                            Convert.ToBoolean(row.ItemArray[num4]), Convert.ToBoolean(row.ItemArray[num7]));
+                        var menuDefinition = new MenuDefinition(Convert.ToInt32(row.ItemArray[idColumn]),
+                            Convert.ToString(row.ItemArray[appCodeColumn]), Convert.ToString(row.ItemArray[urlColumn]).Trim(),
+                            Convert.ToString(row.ItemArray[nameColumn]).Trim(),
+                            Convert.ToString(row.ItemArray[targetColumn]).Trim(), Convert.ToString(row.ItemArray[imageColumn]),
+                            Convert.ToBoolean(row.ItemArray[enabledColumn]), Convert.ToBoolean(row.ItemArray[visibleColumn]));
                         // Parent must convert to an int. A row with Parent 7 is added to the top
                         // entry with ID 7, and if no such entry exists the section is built and
                         // then discarded.
-                        var value = Convert.ToInt32(row.ItemArray[num9]);
+                        var value = Convert.ToInt32(row.ItemArray[parentColumn]);
                         var menuItem = getMenuItem(value);
-                        AppCode = row.ItemArray[num6].ToString().Trim().ToUpper();
+                        AppCode = row.ItemArray[appCodeColumn].ToString().Trim().ToUpper();
                         if (menuItem != null) menuItem.MenuDefinitions.Add(menuDefinition);
                     }
 
                     if (ds.Tables.Count > 2)
                     {
-                        num = ds.Tables[2].Columns["ID"].Ordinal;
-                        num2 = ds.Tables[2].Columns["URL"].Ordinal;
-                        num3 = ds.Tables[2].Columns["Target"].Ordinal;
-                        num4 = ds.Tables[2].Columns["Enabled"].Ordinal;
-                        num9 = ds.Tables[2].Columns["Parent"].Ordinal;
-                        num6 = ds.Tables[2].Columns["AppCode"].Ordinal;
-                        num8 = ds.Tables[2].Columns["Image"].Ordinal;
-                        num7 = ds.Tables[2].Columns["Visible"].Ordinal;
-                        num5 = ds.Tables[2].Columns["Name"].Ordinal;
+                        idColumn = ds.Tables[2].Columns["ID"].Ordinal;
+                        urlColumn = ds.Tables[2].Columns["URL"].Ordinal;
+                        targetColumn = ds.Tables[2].Columns["Target"].Ordinal;
+                        enabledColumn = ds.Tables[2].Columns["Enabled"].Ordinal;
+                        parentColumn = ds.Tables[2].Columns["Parent"].Ordinal;
+                        appCodeColumn = ds.Tables[2].Columns["AppCode"].Ordinal;
+                        imageColumn = ds.Tables[2].Columns["Image"].Ordinal;
+                        visibleColumn = ds.Tables[2].Columns["Visible"].Ordinal;
+                        nameColumn = ds.Tables[2].Columns["Name"].Ordinal;
                         foreach (DataRow row in ds.Tables[2].Rows)
                         {
                             // Unlike the upper levels, Image is trimmed here and in table 3.
-                            var popupItem = new PopupItem(Convert.ToInt32(row.ItemArray[num]),
-                                Convert.ToString(row.ItemArray[num6]), Convert.ToString(row.ItemArray[num2]).Trim(),
-                                Convert.ToString(row.ItemArray[num5]).Trim(),
-                                Convert.ToString(row.ItemArray[num3]).Trim(), Convert.ToString(row.ItemArray[num8]).Trim(),
-                                Convert.ToBoolean(row.ItemArray[num4]), Convert.ToBoolean(row.ItemArray[num7]));
-                            var value = Convert.ToInt32(row.ItemArray[num9]);
+                            var popupItem = new PopupItem(Convert.ToInt32(row.ItemArray[idColumn]),
+                                Convert.ToString(row.ItemArray[appCodeColumn]), Convert.ToString(row.ItemArray[urlColumn]).Trim(),
+                                Convert.ToString(row.ItemArray[nameColumn]).Trim(),
+                                Convert.ToString(row.ItemArray[targetColumn]).Trim(), Convert.ToString(row.ItemArray[imageColumn]).Trim(),
+                                Convert.ToBoolean(row.ItemArray[enabledColumn]), Convert.ToBoolean(row.ItemArray[visibleColumn]));
+                            var value = Convert.ToInt32(row.ItemArray[parentColumn]);
                             var menuDefinition = getMenuDefinition(value);
-                            AppCode = row.ItemArray[num6].ToString().Trim().ToUpper();
+                            AppCode = row.ItemArray[appCodeColumn].ToString().Trim().ToUpper();
                             if (menuDefinition != null) menuDefinition.PopupItems.Add(popupItem);
                         }
 
                         if (ds.Tables.Count > 3)
                         {
-                            num = ds.Tables[3].Columns["ID"].Ordinal;
-                            num2 = ds.Tables[3].Columns["URL"].Ordinal;
-                            num3 = ds.Tables[3].Columns["Target"].Ordinal;
-                            num4 = ds.Tables[3].Columns["Enabled"].Ordinal;
-                            num9 = ds.Tables[3].Columns["Parent"].Ordinal;
-                            num6 = ds.Tables[3].Columns["AppCode"].Ordinal;
-                            num8 = ds.Tables[3].Columns["Image"].Ordinal;
-                            num7 = ds.Tables[3].Columns["Visible"].Ordinal;
-                            num5 = ds.Tables[3].Columns["Name"].Ordinal;
+                            idColumn = ds.Tables[3].Columns["ID"].Ordinal;
+                            urlColumn = ds.Tables[3].Columns["URL"].Ordinal;
+                            targetColumn = ds.Tables[3].Columns["Target"].Ordinal;
+                            enabledColumn = ds.Tables[3].Columns["Enabled"].Ordinal;
+                            parentColumn = ds.Tables[3].Columns["Parent"].Ordinal;
+                            appCodeColumn = ds.Tables[3].Columns["AppCode"].Ordinal;
+                            imageColumn = ds.Tables[3].Columns["Image"].Ordinal;
+                            visibleColumn = ds.Tables[3].Columns["Visible"].Ordinal;
+                            nameColumn = ds.Tables[3].Columns["Name"].Ordinal;
                             foreach (DataRow row in ds.Tables[3].Rows)
                             {
-                                var popupItem2 = new PopupItem(Convert.ToInt32(row.ItemArray[num]),
-                                    Convert.ToString(row.ItemArray[num6]), Convert.ToString(row.ItemArray[num2]).Trim(),
-                                    Convert.ToString(row.ItemArray[num5]).Trim(),
-                                    Convert.ToString(row.ItemArray[num3]).Trim(),
-                                    Convert.ToString(row.ItemArray[num8]).Trim(), Convert.ToBoolean(row.ItemArray[num4]),
-                                    Convert.ToBoolean(row.ItemArray[num7]));
-                                var value = Convert.ToInt32(row.ItemArray[num9]);
+                                var subPopupItem = new PopupItem(Convert.ToInt32(row.ItemArray[idColumn]),
+                                    Convert.ToString(row.ItemArray[appCodeColumn]), Convert.ToString(row.ItemArray[urlColumn]).Trim(),
+                                    Convert.ToString(row.ItemArray[nameColumn]).Trim(),
+                                    Convert.ToString(row.ItemArray[targetColumn]).Trim(),
+                                    Convert.ToString(row.ItemArray[imageColumn]).Trim(), Convert.ToBoolean(row.ItemArray[enabledColumn]),
+                                    Convert.ToBoolean(row.ItemArray[visibleColumn]));
+                                var value = Convert.ToInt32(row.ItemArray[parentColumn]);
                                 var popupItem = getPopupItem(value);
-                                AppCode = row.ItemArray[num6].ToString().Trim().ToUpper();
+                                AppCode = row.ItemArray[appCodeColumn].ToString().Trim().ToUpper();
                                 // Sub-popups reuse PopupItem, so each one gets its own empty
                                 // SubPopupItems list that this loader never fills.
-                                if (popupItem != null) popupItem.SubPopupItems.Add(popupItem2);
+                                if (popupItem != null) popupItem.SubPopupItems.Add(subPopupItem);
                             }
                         }
                     }
@@ -262,8 +262,7 @@ public class SidebarMenu : IWidget
     /// </summary>
     public object GenerateResponse(DataSet ds, string language)
     {
-        var sidebarMenu = new SidebarMenu(ds, language);
-        return sidebarMenu;
+        return new SidebarMenu(ds, language);
     }
 
     public ExcelChunk GetExcelChunk(Stream document, string language)
