@@ -268,18 +268,18 @@ namespace IndustrialDashboard
                             JavaScriptSerializer js = new JavaScriptSerializer();
                             foreach (DataRow metaRow in ds.Tables[0].Rows)
                             {
-                                Picker pickers = new Picker();
+                                Picker picker = new Picker();
                                 // A DBNull PickerID throws InvalidCastException, which none of the
                                 // handlers here rewrap.
-                                pickers.id = Convert.ToInt32(metaRow["PickerID"]);
-                                pickers.title = metaRow["Title"].ToString();
-                                pickers.name = metaRow["Name"].ToString();
-                                pickers.typesList = js.Deserialize<Dictionary<string, string>>(metaRow["Type"].ToString());
-                                pickers.parentID = Convert.ToInt32(metaRow["ParentID"]);
+                                picker.id = Convert.ToInt32(metaRow["PickerID"]);
+                                picker.title = metaRow["Title"].ToString();
+                                picker.name = metaRow["Name"].ToString();
+                                picker.typesList = js.Deserialize<Dictionary<string, string>>(metaRow["Type"].ToString());
+                                picker.parentID = Convert.ToInt32(metaRow["ParentID"]);
                                 // A DBNull Attrib becomes "" through ToString and so gives an
                                 // empty dictionary; ParseAttributes failures arrive as plain
                                 // Exception and pass the handlers below unchanged.
-                                pickers.Attrib = ParseAttributes(metaRow["Attrib"].ToString());
+                                picker.Attrib = ParseAttributes(metaRow["Attrib"].ToString());
                                 // The PickerID doubles as the table index, so PickerID 2 reads
                                 // ds.Tables[2]; an id of 0 would point back at the metadata table.
                                 int enlace = Convert.ToInt32(metaRow["PickerID"]);
@@ -289,10 +289,10 @@ namespace IndustrialDashboard
                                 {
                                     try
                                     {
-                                        pickers.options = fillPicker(ds.Tables[enlace]);
+                                        picker.options = fillPicker(ds.Tables[enlace]);
                                         // A picker is added only after its options are built, so a
                                         // failing picker is never added.
-                                        pickerList.Add(pickers);
+                                        pickerList.Add(picker);
                                     }
                                     catch (UserException e)
                                     {

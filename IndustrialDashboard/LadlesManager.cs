@@ -22,7 +22,7 @@ namespace IndustrialDashboard
         /// </summary>
         object FillLadles(DataSet ds)
         {
-            List<Ladle> CarList = new List<Ladle>();
+            List<Ladle> ladles = new List<Ladle>();
 
             try
             {
@@ -31,7 +31,7 @@ namespace IndustrialDashboard
                     //Go thru each row and populate fields in Ladle
                     for (int i = 0; i < ds.Tables[1].Rows.Count; i++)
                     {
-                        Ladle NewCar = new Ladle();
+                        Ladle ladle = new Ladle();
 
                         for (int j = 0; j < ds.Tables[1].Columns.Count; j++)
                         {
@@ -43,49 +43,49 @@ namespace IndustrialDashboard
                             {
                                 case "NAME":
                                     // A DBNull cell becomes an empty string here, not null.
-                                    NewCar.Name = val.ToString();
+                                    ladle.Name = val.ToString();
                                     break;
                                 case "X":
-                                    NewCar.X = Convert.ToDouble(val);
+                                    ladle.X = Convert.ToDouble(val);
                                     break;
                                 case "Y":
-                                    NewCar.Y = Convert.ToDouble(val);
+                                    ladle.Y = Convert.ToDouble(val);
                                     break;
                                 case "ACTION":
-                                    NewCar.Action = val.ToString();
+                                    ladle.Action = val.ToString();
                                     break;
                                 case "SIGNALSTRENGTH":
                                     // Unboxing to double? succeeds only when the cell holds a
                                     // boxed double, so this column must be typed double; DBNull
                                     // maps to null.
-                                    NewCar.SignalStrength = val == DBNull.Value ? null : (double?)val;
+                                    ladle.SignalStrength = val == DBNull.Value ? null : (double?)val;
                                     break;
                                 case "XDEST":
                                     if (val == DBNull.Value)
-                                        NewCar.XDest = null;
+                                        ladle.XDest = null;
                                     else
-                                        NewCar.XDest = (double?)val;
+                                        ladle.XDest = (double?)val;
                                     break;
                                 case "YDEST":
                                     if (val == DBNull.Value)
-                                        NewCar.YDest = null;
+                                        ladle.YDest = null;
                                     else
-                                        NewCar.YDest = (double?)val;
+                                        ladle.YDest = (double?)val;
                                     break;
                                 default:
                                     // Any other column is stored as text under its original-case
                                     // name, with DBNull becoming an empty string; a name already
                                     // present is skipped.
-                                    if (!NewCar.Data.ContainsKey(ds.Tables[1].Columns[j].ColumnName))
+                                    if (!ladle.Data.ContainsKey(ds.Tables[1].Columns[j].ColumnName))
                                     {
-                                        NewCar.Data.Add(ds.Tables[1].Columns[j].ColumnName, val.ToString());
+                                        ladle.Data.Add(ds.Tables[1].Columns[j].ColumnName, val.ToString());
                                     }
                                     break;
                             }
                         }//End for
 
                         //add to list
-                        CarList.Add(NewCar);
+                        ladles.Add(ladle);
                     }//End for
                 }
 
@@ -98,7 +98,7 @@ namespace IndustrialDashboard
                 return new ErrorStruct() { ErrorType = e.Source, Message = e.Message };
             }
 
-            return CarList;
+            return ladles;
         }
 
 

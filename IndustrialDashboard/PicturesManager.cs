@@ -1,7 +1,7 @@
 /*
  * Converts a DataSet into a list of Picture records for a dashboard widget. GenerateResponse reads
  * the first row of Tables[0] to decide what to build, and only a "PICTURES" value leads to
- * FillLabels. FillLabels then turns each row of Tables[1] into one Picture. Any exception in
+ * FillPictures. FillPictures then turns each row of Tables[1] into one Picture. Any exception in
  * either method is returned to the caller as an ErrorStruct instead of being thrown.
  */
 using System;
@@ -66,7 +66,7 @@ namespace IndustrialDashboard
         /// Builds one Picture per row of Tables[1] and returns an empty list when there are fewer
         /// than two tables. Tables[0] is not read here.
         /// </summary>
-        private object FillLabels(DataSet ds)
+        private object FillPictures(DataSet ds)
         {
             List<Picture> pics = new List<Picture>();
             try
@@ -135,7 +135,7 @@ namespace IndustrialDashboard
                     switch (ds.Tables[0].Rows[0]["TableName"].ToString().ToUpper())
                     {
                         case "PICTURES":
-                            returnResult = FillLabels(ds);
+                            returnResult = FillPictures(ds);
                             break;
                     }
                 }
