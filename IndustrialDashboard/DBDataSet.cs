@@ -134,8 +134,7 @@ namespace IndustrialDashboard
         {
             // Returns a new instance, and the instance this is called on keeps its own Tables
             // unchanged.
-            DBDataSet dbDataSet = new DBDataSet(ds);
-            return dbDataSet;
+            return new DBDataSet(ds);
         }
 
         public ExcelChunk GetExcelChunk(Stream document, string language)

@@ -169,8 +169,7 @@ namespace IndustrialDashboard
     public object GenerateResponse(DataSet ds, string language)
     {
       // Builds a new instance, so this object's own WidgetsColletion is left unchanged.
-      FormGroup result = new FormGroup(ds, language);
-      return result;
+      return new FormGroup(ds, language);
     }
 
     public ExcelChunk GetExcelChunk(Stream document)

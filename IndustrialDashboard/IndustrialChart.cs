@@ -1002,7 +1002,6 @@ namespace IndustrialDashboard
                 // serializer's default length limit.
                 var m_serializer = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
                 StreamReader sr = new StreamReader(document);
-                var modeldata = new Dictionary<string, object>();
 
                 //Deserializar estructura
                 model = m_serializer.Deserialize<IndustrialChart>(sr.ReadToEnd());
@@ -1344,8 +1343,7 @@ namespace IndustrialDashboard
                                 cell.Attributes.Add("ss:StyleID", "IndustrialChart.Header");
                                 cell.Attributes.Add("ss:Index", subheader.Index.ToString());
                                 data.Attributes.Add("ss:Type", "String");
-                                var subHeaderName = subheader.Name.ToString();
-                                data.InnerHtml = subHeaderName;
+                                data.InnerHtml = subheader.Name;
                                 cell.Controls.Add(data);
                                 subheaderRow.Controls.Add(cell);
                             }
@@ -1681,8 +1679,7 @@ namespace IndustrialDashboard
         {
             // Without a language, CreateExcelFile falls back on DefaultLanguage for the translated
             // labels.
-            string language = null ;
-            return CreateExcelFile(document,language);            
+            return CreateExcelFile(document, null);
         }
 
         /// <summary>

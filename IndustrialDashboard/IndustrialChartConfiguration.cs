@@ -305,8 +305,7 @@ namespace IndustrialDashboard
                                                 // dropped after their fields were read.
                                                 if (drTags["TagId"] != DBNull.Value)
                                                 {
-                                                    int vId = Convert.ToInt32(drTags["TagId"]);
-                                                    objVariable.ID = vId;
+                                                    objVariable.ID = Convert.ToInt32(drTags["TagId"]);
                                                     objPane.Variables.Add(objVariable);
                                                 }
                                             }
@@ -465,10 +464,9 @@ namespace IndustrialDashboard
                         case "UPSERTVIEW":
 
                             Log.Debug("           - IndustrialChartConfiguration      - UpsertView. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
-                            int? id = null;
                             if (ds.Tables.Count > 1 && ds.Tables[1].Rows.Count > 0)
                             {
-                                rObj = id = Convert.ToInt32(ds.Tables[1].Rows[0][0]);
+                                rObj = Convert.ToInt32(ds.Tables[1].Rows[0][0]);
                             }
                             Log.Debug("           - IndustrialChartConfiguration      - UpsertView Complete. " + DateTime.Now.ToString("hh:mm:ss.fff ttt"));
                             break;

@@ -578,7 +578,6 @@ namespace IndustrialDashboard
                 JavaScriptSerializer j = new JavaScriptSerializer();
                 j.MaxJsonLength = Int32.MaxValue;
                 StreamReader sr = new StreamReader(document);
-                Dictionary<string, object> RowData = new Dictionary<string, object>();
                 res = j.Deserialize<IndustrialChartXY>(sr.ReadToEnd());
             }
             catch (Exception ex)
@@ -802,8 +801,7 @@ namespace IndustrialDashboard
                             td.Attributes.Add("ss:Index", idx.ToString());
                             td.Attributes.Add("ss:MergeDown", "1");
                             data.Attributes.Add("ss:Type", "String");
-                            string name = "Events";
-                            data.InnerHtml = name;
+                            data.InnerHtml = "Events";
                             td.Controls.Add(data);
                             tr.Controls.Add(td);
                         }

@@ -191,8 +191,7 @@ namespace IndustrialDashboard
         /// </summary>
         public object GenerateResponse(DataSet ds, string language)
         {
-            var oIndustrialGantt = new IndustrialGantt(ds, language);
-            return oIndustrialGantt;
+            return new IndustrialGantt(ds, language);
         }
 
         public ExcelChunk GetExcelChunk(Stream document, string language)

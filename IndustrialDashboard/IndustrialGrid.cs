@@ -1025,8 +1025,7 @@ namespace IndustrialDashboard
         /// </summary>
         public object GenerateResponse(DataSet ds, string language)
         {
-            IndustrialGrid ig = new IndustrialGrid(ds, language);
-            return ig;
+            return new IndustrialGrid(ds, language);
         }
 
         /// <summary>

@@ -402,8 +402,7 @@ namespace IndustrialDashboard
         public object GenerateResponse(DataSet ds, String language)
         {
             // Builds and returns a new object; this instance's own fields are left unchanged.
-            IndustrialMeltshopGantt hp = new IndustrialMeltshopGantt(ds, language);
-            return hp;
+            return new IndustrialMeltshopGantt(ds, language);
         }
 
 

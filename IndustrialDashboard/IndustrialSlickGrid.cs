@@ -355,8 +355,7 @@ namespace IndustrialDashboard
         /// </summary>
         public object GenerateResponse(DataSet ds, string language)
         {
-            IWidget widget = new IndustrialSlickGrid(ds, language);
-            return widget;
+            return new IndustrialSlickGrid(ds, language);
         }
 
         public ExcelChunk GetExcelChunk(Stream document, string language)
