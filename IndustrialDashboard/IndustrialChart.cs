@@ -347,16 +347,16 @@ namespace IndustrialDashboard
                                     // The column name is compared upper-cased, so xvalue or XVALUE
                                     // also match; the stored key keeps the table's own spelling,
                                     // while PivotTable later reads it as XValue exactly.
-                                    if (names[i].ToString().ToUpper() == "XVALUE")
+                                    if (names[i].ToUpper() == "XVALUE")
                                     {
                                         switch (row.ItemArray[i].GetType().ToString().ToUpper())
                                         {
                                             case "SYSTEM.DECIMAL":  //Value is milliseconds
                                                 //The X Axis is a time , so, it is transformed from ticks to DateTime
                                                 if (XAxisIsTime)
-                                                    varData.Add(names[i].ToString(), new DateTime(Convert.ToInt64(row.ItemArray[i]) * 10000));
+                                                    varData.Add(names[i], new DateTime(Convert.ToInt64(row.ItemArray[i]) * 10000));
                                                 else
-                                                    varData.Add(names[i].ToString(), row.ItemArray[i]);
+                                                    varData.Add(names[i], row.ItemArray[i]);
                                                 break;
                                             default:
                                                 // A cell whose runtime type name contains DATETIME
@@ -365,14 +365,14 @@ namespace IndustrialDashboard
                                                 // back with Convert.ToDateTime. DBNull and numeric
                                                 // cells keep their original value.
                                                 if (row.ItemArray[i].GetType().ToString().ToUpper().IndexOf("DATETIME") != -1)
-                                                    varData.Add(names[i].ToString(), Convert.ToDateTime(row.ItemArray[i]).ToString("yyyy/MM/dd HH:mm:ss.fff"));
+                                                    varData.Add(names[i], Convert.ToDateTime(row.ItemArray[i]).ToString("yyyy/MM/dd HH:mm:ss.fff"));
                                                 else
-                                                    varData.Add(names[i].ToString(), row.ItemArray[i]);
+                                                    varData.Add(names[i], row.ItemArray[i]);
                                                 break;
                                         }
                                     }
                                     else
-                                        varData.Add(names[i].ToString(), row.ItemArray[i]);
+                                        varData.Add(names[i], row.ItemArray[i]);
                                 }
                                 // One dictionary per source row, in row order, so list position
                                 // matches the table's row order.
@@ -393,31 +393,31 @@ namespace IndustrialDashboard
                                 {
                                     // Both boundary columns are matched upper-cased, like XValue
                                     // above; PivotTable reads them back as Start and End exactly.
-                                    if ((names[i].ToString().ToUpper() == "START") || (names[i].ToString().ToUpper() == "END"))
+                                    if ((names[i].ToUpper() == "START") || (names[i].ToUpper() == "END"))
                                     {
                                         switch (row.ItemArray[i].GetType().ToString().ToUpper())
                                         {
                                             case "SYSTEM.DECIMAL":  //Value is milliseconds
                                                 //The X Axis is a time , so, it is transformed from ticks to DateTime
                                                 if (XAxisIsTime)
-                                                    varData.Add(names[i].ToString(), new DateTime(Convert.ToInt64(row.ItemArray[i]) * 10000));
+                                                    varData.Add(names[i], new DateTime(Convert.ToInt64(row.ItemArray[i]) * 10000));
                                                 else
-                                                    varData.Add(names[i].ToString(), row.ItemArray[i]);
+                                                    varData.Add(names[i], row.ItemArray[i]);
                                                 break;
                                             default:
                                                 // As for analogs, a DateTime boundary becomes
                                                 // millisecond-precision text and any other value is
                                                 // kept as it came.
                                                 if (row.ItemArray[i].GetType().ToString().ToUpper().IndexOf("DATETIME") != -1)
-                                                    varData.Add(names[i].ToString(), Convert.ToDateTime(row.ItemArray[i]).ToString("yyyy/MM/dd HH:mm:ss.fff"));
+                                                    varData.Add(names[i], Convert.ToDateTime(row.ItemArray[i]).ToString("yyyy/MM/dd HH:mm:ss.fff"));
                                                 else
-                                                    varData.Add(names[i].ToString(), row.ItemArray[i]);
+                                                    varData.Add(names[i], row.ItemArray[i]);
                                                 break;
                                         }
                                     }
                                     else
                                     {
-                                        varData.Add(names[i].ToString(), row.ItemArray[i]);                                                           
+                                        varData.Add(names[i], row.ItemArray[i]);                                                           
                                     }
                                 }
                                 ldata.Add(varData);
@@ -436,7 +436,7 @@ namespace IndustrialDashboard
                                 {
                                     // Only a column named NAME, in any case, is inspected; every
                                     // other column is just copied by the Add after the switch.
-                                    switch (names[i].ToString().ToUpper())
+                                    switch (names[i].ToUpper())
 	                                {
 		                                case "NAME":
                                                 // A Name of AxisXIsTime in any case sets XAxisIsTime
@@ -450,7 +450,7 @@ namespace IndustrialDashboard
 	                                }   
                                     // The Name column is copied too, so the serialized Options
                                     // rows keep both the name and its value.
-                                    varData.Add(names[i].ToString(), row.ItemArray[i]);                        
+                                    varData.Add(names[i], row.ItemArray[i]);                        
                                 }
                                 ldata.Add(varData);
                             }
@@ -467,7 +467,7 @@ namespace IndustrialDashboard
                                 Dictionary<string, object> varData = new Dictionary<string, object>();
                                 for (int i = 0; i < row.ItemArray.Length; i++)
 	                                {
-                                        varData.Add(names[i].ToString(), row.ItemArray[i]);
+                                        varData.Add(names[i], row.ItemArray[i]);
 	                                }
                                 ldata.Add(varData);
                             }
@@ -1413,10 +1413,10 @@ namespace IndustrialDashboard
                                 }
                                 else
                                 {
-                                    data.InnerHtml = pair.Key.ToString();
+                                    data.InnerHtml = pair.Key;
                                     // On a numeric axis the padded key itself is shown, typed
                                     // Number when it parses.
-                                    if (IsNumeric(pair.Key.ToString()))
+                                    if (IsNumeric(pair.Key))
                                         data.Attributes.Add("ss:Type", "Number");
                                     else
                                         data.Attributes.Add("ss:Type", "String");
@@ -1529,7 +1529,7 @@ namespace IndustrialDashboard
                                             // a color there.
                                             if (tag.Active)
                                             {
-                                                cell.Attributes.Add("ss:StyleID", variableColors.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
+                                                cell.Attributes.Add("ss:StyleID", variableColors.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID : "IndustrialChart.DigitalOn");
                                                 data.InnerText = Data;
                                                 tag.Value = Data;
                                             }
@@ -1551,7 +1551,7 @@ namespace IndustrialDashboard
                                             // and Value from row to row within this export.
                                             if (tag.Active)
                                             {
-                                                cell.Attributes.Add("ss:StyleID", variableColors.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
+                                                cell.Attributes.Add("ss:StyleID", variableColors.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID : "IndustrialChart.DigitalOn");
                                                 // A remembered description is repeated; without one
                                                 // the on state is shown as 1.
                                                 data.InnerText = (tag.Value != null && tag.Value != "") ? tag.Value : "1";

@@ -356,7 +356,7 @@ namespace IndustrialDashboard
                         // DataTable column names are unique, so Add does not meet a duplicate key.
                         for (int i = 0; i < dr.ItemArray.Length; i++)
                         {
-                            dc.Add((columns[i].ToString()), dr.ItemArray[i].ToString());
+                            dc.Add(columns[i], dr.ItemArray[i].ToString());
                         }
                         responseLst.Add(dc);
                     }

@@ -141,7 +141,7 @@ namespace IndustrialDashboard
                                     Dictionary<string, object> row = new Dictionary<string, object>();
                                     for (int i = 0; i < dr.ItemArray.Length; i++)
                                     {
-                                        switch (columnNames[i].ToString().ToUpper())
+                                        switch (columnNames[i].ToUpper())
                                         {
                                             case "NAME":
                                                 // Reads the flag from the row's
@@ -156,7 +156,7 @@ namespace IndustrialDashboard
                                         }
                                         // Every Options column is copied into the row, including
                                         // the Name cell that set the flag.
-                                        row.Add(columnNames[i].ToString(), dr.ItemArray[i]);
+                                        row.Add(columnNames[i], dr.ItemArray[i]);
                                     }
                                     d.Add(row);
                                 }
@@ -170,7 +170,7 @@ namespace IndustrialDashboard
                                     Dictionary<string, object> row = new Dictionary<string, object>();  
                                     for (int i = 0; i < dr.ItemArray.Length; i++)
                                     {
-                                        if (columnNames[i].ToString().ToUpper() == "XVALUE")
+                                        if (columnNames[i].ToUpper() == "XVALUE")
                                         {
                                             switch (dr.ItemArray[i].GetType().ToString().ToUpper())
                                             {
@@ -184,17 +184,17 @@ namespace IndustrialDashboard
                                                     // DateTime epoch. The result is then shifted to
                                                     // server local time.
                                                     if (XAxisIsTime)
-                                                        row.Add(columnNames[i].ToString(), (new DateTime(Convert.ToInt64(dr.ItemArray[i]) * 10000)).ToLocalTime());
+                                                        row.Add(columnNames[i], (new DateTime(Convert.ToInt64(dr.ItemArray[i]) * 10000)).ToLocalTime());
                                                     else
-                                                        row.Add(columnNames[i].ToString(), dr.ItemArray[i]);
+                                                        row.Add(columnNames[i], dr.ItemArray[i]);
                                                     break;
                                                 default:
-                                                    row.Add(columnNames[i].ToString(), dr.ItemArray[i]);
+                                                    row.Add(columnNames[i], dr.ItemArray[i]);
                                                     break;
                                             }
                                         }
                                         else
-                                            row.Add(columnNames[i].ToString(), dr.ItemArray[i]);
+                                            row.Add(columnNames[i], dr.ItemArray[i]);
                                     }
                                     d.Add(row);
                                 }
@@ -208,7 +208,7 @@ namespace IndustrialDashboard
                                     Dictionary<string, object> row = new Dictionary<string, object>();
                                     for (int i = 0; i < dr.ItemArray.Length; i++)
                                     {
-                                        row.Add(columnNames[i].ToString(), dr.ItemArray[i]);
+                                        row.Add(columnNames[i], dr.ItemArray[i]);
                                     }
                                     d.Add(row);
                                 }
@@ -838,8 +838,8 @@ namespace IndustrialDashboard
                                 }
                                 else
                                 {
-                                    data1.InnerText = kvp.Key.ToString();
-                                    if (IsNumeric(kvp.Key.ToString()))
+                                    data1.InnerText = kvp.Key;
+                                    if (IsNumeric(kvp.Key))
                                         data1.Attributes.Add("ss:Type", "Number");
                                     else
                                         data1.Attributes.Add("ss:Type", "String");
@@ -884,7 +884,7 @@ namespace IndustrialDashboard
                                             tag.Value = value;
                                             if (tag.Active)
                                             {
-                                                td.Attributes.Add("ss:StyleID", colorTags.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
+                                                td.Attributes.Add("ss:StyleID", colorTags.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID : "IndustrialChart.DigitalOn");
                                                 data.InnerText = value;
                                                 tag.Value = value;
                                             }
@@ -903,7 +903,7 @@ namespace IndustrialDashboard
                                             // as a filled band.
                                             if (tag.Active)
                                             {
-                                                td.Attributes.Add("ss:StyleID", colorTags.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID.ToString() : "IndustrialChart.DigitalOn");
+                                                td.Attributes.Add("ss:StyleID", colorTags.ContainsKey(tag.ID) ? "IndustrialChart." + tag.ID : "IndustrialChart.DigitalOn");
                                                 data.InnerText = tag.Value;
                                             }
                                             else

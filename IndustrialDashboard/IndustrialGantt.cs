@@ -145,7 +145,7 @@ namespace IndustrialDashboard
                         var k = new Dictionary<string, object>();
                         for (int i = 0; i < row.ItemArray.Length; i++)
                         {
-                            k.Add(cols[i].ToString(), row.ItemArray[i]);
+                            k.Add(cols[i], row.ItemArray[i]);
                         }
                         x.Add(k);
                     }

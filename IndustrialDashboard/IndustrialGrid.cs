@@ -649,15 +649,15 @@ namespace IndustrialDashboard
                         // Each Layout value is a comma-separated list of key:value pairs. For
                         // example, Type:DateTime,Format:dd/MM/yyyy becomes {Type: DateTime,
                         // Format: dd/MM/yyyy}.
-                        string[] lower = item.Value.ToString().Split(',');
+                        string[] pairs = item.Value.ToString().Split(',');
                         Dictionary<string, string> layoutaux = new Dictionary<string, string>();
-                        for (int i = 0; i < lower.Length; i++)
+                        for (int i = 0; i < pairs.Length; i++)
                         {
                             // The value is all the text after the first colon, so a format such
                             // as HH:mm is kept whole. A pair with no colon makes the [1] index
                             // throw, and a repeated key makes Add throw; both end in the catch
                             // below.
-                            layoutaux.Add(lower[i].ToString().Split(':')[0], lower[i].ToString().Split(new[] { ':' }, 2)[1]);
+                            layoutaux.Add(pairs[i].Split(':')[0], pairs[i].Split(new[] { ':' }, 2)[1]);
                         }
 
                         Layout.Add(item.Key, layoutaux);
@@ -969,7 +969,7 @@ namespace IndustrialDashboard
             {
                 foreach (KeyValuePair<string, Dictionary<string, string>> layoutitem in dLayout)
                 {
-                    if (layoutitem.Key.ToString().ToUpper() == "DEFAULTCOLUMN")
+                    if (layoutitem.Key.ToUpper() == "DEFAULTCOLUMN")
                     {
                         string format = "";
                         if (layoutitem.Value.ContainsKey("Format"))
@@ -997,7 +997,7 @@ namespace IndustrialDashboard
                             }
                         }
                     }
-                    else if (columnName.ToUpper() == layoutitem.Key.ToString().ToUpper())
+                    else if (columnName.ToUpper() == layoutitem.Key.ToUpper())
                     {
                     }
                 }
