@@ -104,14 +104,14 @@ namespace IndustrialDashboard
                             // columns. The link field is passed by ref, so the map is created
                             // straight into the field. A true result switches the lookup below to
                             // names.
-                            bool isMissing = FillLinkDictionary(ds.Tables[0], ref link);
+                            bool hasNameMap = FillLinkDictionary(ds.Tables[0], ref link);
                             int matrixIndex = -1, metadataindex = -1, attributesIndex = -1, layoutIndex = -1;
 
                             // With a map, each table is looked up by its exact, case-sensitive
                             // name, and a name absent from the map gives -1, so that part is
                             // skipped. Example: map rows (1, Matrix) and (2, Layout) give
                             // matrixIndex 1 and layoutIndex 2, with no Metadata or Attributes.
-                            if (isMissing)
+                            if (hasNameMap)
                             {
                                 //change missing tables from tableindexes
                                 matrixIndex = GetTableIndex("Matrix");
@@ -415,7 +415,7 @@ namespace IndustrialDashboard
 
             // DPD and DID are the fallback data styles for columns without an alignment marker.
             // Both are right-aligned and differ only in fill, #FFFFFF versus #F8F8F8; the row loop
-            // picks one by the alternating Width flag.
+            // picks one by the alternating evenRow flag.
             Style.Append("<Style ss:ID=\"IndustrialGrid.DPD\" >");
             Style.Append("<Alignment ss:Vertical=\"Center\" ss:Horizontal=\"Right\" />");
             Style.Append("<Borders>");
@@ -624,7 +624,7 @@ namespace IndustrialDashboard
                 string col = "";
                 int j = 0;
 
-                bool Width = true;
+                bool evenRow = true;
 
 
                 // With no Data or no Matrix, only the style block is returned and Workbook is left
@@ -640,7 +640,7 @@ namespace IndustrialDashboard
 
 
 
-                Dictionary<string, Dictionary<string, string>> Layout = null; ;
+                Dictionary<string, Dictionary<string, string>> Layout = null;
                 if (jsonClass.Data.ContainsKey("Layout"))
                 {
                     Layout = new Dictionary<string, Dictionary<string, string>>();
@@ -832,8 +832,8 @@ namespace IndustrialDashboard
                                 primera = false;
                                 rows = 1;
                                 j++;
-                                if (Width) Width = false;
-                                else Width = true;
+                                if (evenRow) evenRow = false;
+                                else evenRow = true;
 
                             }
                             else
@@ -852,7 +852,7 @@ namespace IndustrialDashboard
                             //here the row is colored acording tu the row type
                             if (StyleCol.IndexOf("!he") != -1)
                                 TableFinalCell.Attributes.Add("ss:StyleID", "IndustrialGrid.DH");
-                            else if (Width)
+                            else if (evenRow)
                             {
                                 if (StyleCol.IndexOf("!ac") != -1)
                                     TableFinalCell.Attributes.Add("ss:StyleID", "IndustrialGrid.DPAC");
