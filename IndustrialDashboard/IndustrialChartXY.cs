@@ -232,17 +232,17 @@ namespace IndustrialDashboard
         /// </summary>
         public object GenerateResponse(DataSet ds)
         {
-            IndustrialChartXY res = new IndustrialChartXY(ds);
+            IndustrialChartXY model = new IndustrialChartXY(ds);
             Log.LoggerName = "";
             Log.DisplayMethods = true;
             Log.Debug("     -GenerateResponse IndustrialChart");
-            JavaScriptSerializer j = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             // Raises the serializer limit, because a long history of readings can exceed the
             // default maximum JSON length.
-            j.MaxJsonLength = Int32.MaxValue;
-            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(j.Serialize(res)));
+            serializer.MaxJsonLength = Int32.MaxValue;
+            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(serializer.Serialize(model)));
             Log.Debug("     -GenerateResponse IndustrialChart Length: [" + stream.Length + "]");
-            return res;
+            return model;
         }
 
         public object GenerateResponse(DataSet ds, string language)
@@ -567,18 +567,18 @@ namespace IndustrialDashboard
         /// </summary>
         public ExcelChunk GetExcelChunk(Stream document)
         {
-            ExcelChunk b = new ExcelChunk();
+            ExcelChunk excelChunk = new ExcelChunk();
             StringBuilder sb = new StringBuilder();
             string FontFamily = "Calibri";
             int FontSize = 11;
 
-            IndustrialChartXY res;
+            IndustrialChartXY model;
             try
             {
-                JavaScriptSerializer j = new JavaScriptSerializer();
-                j.MaxJsonLength = Int32.MaxValue;
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                serializer.MaxJsonLength = Int32.MaxValue;
                 StreamReader sr = new StreamReader(document);
-                res = j.Deserialize<IndustrialChartXY>(sr.ReadToEnd());
+                model = serializer.Deserialize<IndustrialChartXY>(sr.ReadToEnd());
             }
             catch (Exception ex)
             {
@@ -587,24 +587,24 @@ namespace IndustrialDashboard
                 throw new Exception("Couldn't get proper data to create ExcelChunk. Error: " + ex.Message);
             }
             Dictionary<string, string> colorTags = new Dictionary<string, string>();
-            if (res != null && res.Data != null)
+            if (model != null && model.Data != null)
             {
                 // Collects one fill colour per digital variable with a LineColor. These become
                 // styles named "IndustrialChart." plus the tag ID, which the digital cells use
                 // while the tag is on; a tag without one uses DigitalOn.
-                if (res.Data.ContainsKey("Variables"))
+                if (model.Data.ContainsKey("Variables"))
                 {
                     int i = 0;
-                    for (i = 0; i < res.Data["Variables"].Count; i++)
+                    for (i = 0; i < model.Data["Variables"].Count; i++)
                     {
-                        if (res.Data["Variables"][i].ContainsKey("IsDigital") && res.Data["Variables"][i].ContainsKey("IsDigital") 
-                            && Convert.ToBoolean(res.Data["Variables"][i]["IsDigital"]) && res.Data["Variables"][i].ContainsKey("LineColor"))
+                        if (model.Data["Variables"][i].ContainsKey("IsDigital") && model.Data["Variables"][i].ContainsKey("IsDigital") 
+                            && Convert.ToBoolean(model.Data["Variables"][i]["IsDigital"]) && model.Data["Variables"][i].ContainsKey("LineColor"))
                         {
-                            string key = res.Data["Variables"][i]["ID"].ToString();
+                            string key = model.Data["Variables"][i]["ID"].ToString();
                             // Only the first colour per ID is kept, because a duplicate style ID
                             // would conflict in the workbook.
-                            if (!colorTags.ContainsKey(key) && res.Data["Variables"][i]["LineColor"] != null)
-                                colorTags.Add(key, res.Data["Variables"][i]["LineColor"].ToString());
+                            if (!colorTags.ContainsKey(key) && model.Data["Variables"][i]["LineColor"] != null)
+                                colorTags.Add(key, model.Data["Variables"][i]["LineColor"].ToString());
                         }
                     }
                 }
@@ -711,18 +711,18 @@ namespace IndustrialDashboard
                 sb.Append("</Style>");
             }
 
-            b.Style = sb.ToString();
+            excelChunk.Style = sb.ToString();
 
             try
             {
                 HtmlGenericControl table = new HtmlGenericControl("Table");
-                if (res.Data != null)
+                if (model.Data != null)
                 {
-                    List<Dictionary<string, object>> variables = res.Data.ContainsKey("Variables") ? res.Data["Variables"] : null;
-                    List<Dictionary<string, object>> analogs = res.Data.ContainsKey("AnalogValues") ? res.Data["AnalogValues"] : null;
-                    List<Dictionary<string, object>> digitals = res.Data.ContainsKey("DigitalValues") ? res.Data["DigitalValues"] : null;
-                    List<Dictionary<string, object>> events = res.Data.ContainsKey("Events") ? res.Data["Events"] : null;
-                    List<Dictionary<string, object>> sections = res.Data.ContainsKey("Sections") ? res.Data["Sections"] : null;
+                    List<Dictionary<string, object>> variables = model.Data.ContainsKey("Variables") ? model.Data["Variables"] : null;
+                    List<Dictionary<string, object>> analogs = model.Data.ContainsKey("AnalogValues") ? model.Data["AnalogValues"] : null;
+                    List<Dictionary<string, object>> digitals = model.Data.ContainsKey("DigitalValues") ? model.Data["DigitalValues"] : null;
+                    List<Dictionary<string, object>> events = model.Data.ContainsKey("Events") ? model.Data["Events"] : null;
+                    List<Dictionary<string, object>> sections = model.Data.ContainsKey("Sections") ? model.Data["Sections"] : null;
                     if (variables != null && variables.Count > 0)
                     {
                         // One Column element per sheet column, in this order: the X axis, one per
@@ -757,7 +757,7 @@ namespace IndustrialDashboard
                         }
                     }
                     else
-                        return b;
+                        return excelChunk;
                     // Without analog readings no header or data rows are written. Only the column
                     // definitions are rendered.
                     if (analogs != null && analogs.Count > 0)
@@ -918,8 +918,8 @@ namespace IndustrialDashboard
                                     td.Controls.Add(data);
                                     tr.Controls.Add(td);
                                 }
-                                bool empty = false;
-                                bool first = false;
+                                bool anyEvent = false;
+                                bool eventCellAdded = false;
 
                                 if (EventKeys != null)
                                 {
@@ -930,7 +930,7 @@ namespace IndustrialDashboard
                                         // for the first match.
                                         if (kvp.Value.ContainsKey(EventKeys[i]))
                                         {
-                                            if (!first)
+                                            if (!eventCellAdded)
                                             {
                                                 td = new HtmlGenericControl("Cell");
                                                 data = new HtmlGenericControl("Data");
@@ -939,15 +939,15 @@ namespace IndustrialDashboard
                                                 data.InnerText = kvp.Value[EventKeys[i]].ToString();
                                                 td.Controls.Add(data);
                                                 tr.Controls.Add(td);
-                                                empty = true;
-                                                first = true;
+                                                anyEvent = true;
+                                                eventCellAdded = true;
                                             }
                                             else
                                                 data.InnerText = data.InnerText + ", " + kvp.Value[EventKeys[i]].ToString();
                                         }
                                     }
                                 }
-                                if (!empty && events != null && events.Count > 0)
+                                if (!anyEvent && events != null && events.Count > 0)
                                 {
                                     td = new HtmlGenericControl("Cell");
                                     data = new HtmlGenericControl("Data");
@@ -968,8 +968,8 @@ namespace IndustrialDashboard
                 // Renders the control tree as markup. The tag names are written as given, so the
                 // element names match Excel XML.
                 table.RenderControl(htmlWriter);
-                b.Workbook = sb.ToString();
-                return b;
+                excelChunk.Workbook = sb.ToString();
+                return excelChunk;
             }
             catch (Exception ex)
             {
