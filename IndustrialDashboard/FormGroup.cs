@@ -118,7 +118,7 @@ namespace IndustrialDashboard
           // TABLEINDEX must hold a boxed Int32: a long or string value fails the cast, and an
           // index past the table count throws. A repeated NAME makes Add throw, and all of these
           // are wrapped below.
-          tablesCollection.Add(ds.Tables[0].Rows[row]["NAME"].ToString(), ds.Tables[(Int32)ds.Tables[0].Rows[row]["TABLEINDEX"]]);
+          tablesCollection.Add(ds.Tables[0].Rows[row][CN_METADATA_NAME].ToString(), ds.Tables[(Int32)ds.Tables[0].Rows[row][CN_METADATA_TABLE_INDEX]]);
         }
       }
       catch (Exception ex)

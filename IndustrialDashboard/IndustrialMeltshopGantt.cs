@@ -188,7 +188,7 @@ namespace IndustrialDashboard
                 DateTime maxEndDateTime = new DateTime(2000, 1, 1);
                 // Placeholder so the variable is definitely assigned; each loop pass sets it to a
                 // real line before using it.
-                Line rowLine_ = new Line("unused");
+                Line heatLine = new Line("unused");
                 bool add;
                 foreach (DataRow HeatsRow in tables[TABLE_NAME_HEATS].Rows)
                 {
@@ -200,7 +200,7 @@ namespace IndustrialDashboard
                         if (line.Name.ToUpper().Trim() == ((string)HeatsRow["Line"]).ToUpper().Trim())
                         {
                             add = true;
-                            rowLine_ = line;
+                            heatLine = line;
                             break;
                         }
                     }
@@ -208,7 +208,7 @@ namespace IndustrialDashboard
                     // name; because the line is added to Lines, later heats with the same name
                     // find it.
                     if (!add)
-                        Lines.Add((rowLine_ = new Line((string)HeatsRow["Line"])));
+                        Lines.Add((heatLine = new Line((string)HeatsRow["Line"])));
 
                     Treatment treatment = new Treatment();
                     treatment.Comments = (HeatsRow["Comments"] != DBNull.Value) ? (string)HeatsRow["Comments"] : "";
@@ -235,8 +235,8 @@ namespace IndustrialDashboard
 
                     // HeatQuantity goes up together with each added treatment, so it always equals
                     // Treatments.Count for lines filled here.
-                    rowLine_.HeatQuantity++;
-                    rowLine_.Treatments.Add(treatment);
+                    heatLine.HeatQuantity++;
+                    heatLine.Treatments.Add(treatment);
                 }
 
                 //if options table HAS start and/or endDateTime specified, overwrite the ones retrieved from Heat's Table
