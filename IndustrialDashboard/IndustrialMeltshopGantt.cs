@@ -208,7 +208,7 @@ namespace IndustrialDashboard
                     // name; because the line is added to Lines, later heats with the same name
                     // find it.
                     if (!add)
-                        Lines.Add((heatLine = new Line((string)HeatsRow["Line"])));
+                        Lines.Add(heatLine = new Line((string)HeatsRow["Line"]));
 
                     Treatment treatment = new Treatment();
                     treatment.Comments = (HeatsRow["Comments"] != DBNull.Value) ? (string)HeatsRow["Comments"] : "";
@@ -288,7 +288,7 @@ namespace IndustrialDashboard
                                 // With no comment value, Comment stays null rather than "", unlike
                                 // the other text fields.
                                 if (DelaysRow["Comment"] != DBNull.Value)
-                                    delay.Comment = ((string)DelaysRow["Comment"]);
+                                    delay.Comment = (string)DelaysRow["Comment"];
 
                                 delay.OpCodeGroup = (DelaysRow["OpCodeGroup"] != DBNull.Value) ? (string)DelaysRow["OpCodeGroup"] : "";
                                 delay.OpCodeGroupDescription = (DelaysRow["OpCodeGroupDescription"] != DBNull.Value) ? (string)DelaysRow["OpCodeGroupDescription"] : "";

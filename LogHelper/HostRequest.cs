@@ -83,7 +83,7 @@ namespace LogHelper
                         char[] Character = new char[] { ',' };
                         String[] temp = userIPAddress.Split(Character);
                         if (temp.Length > 0)
-                            ipAddress = Convert.ToString(temp[0]);
+                            ipAddress = temp[0];
                     }
                 }
                 else
